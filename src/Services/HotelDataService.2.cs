@@ -1,0 +1,110 @@
+using RoomPilot.Models;
+using Microsoft.Data.Sqlite;
+using System.Globalization;
+
+namespace RoomPilot.Services;
+
+public sealed partial class HotelDataService
+{
+    public async Task DeleteSystemRoleAsync(int roleId)
+    {
+        await using var connection = await OpenConnectionAsync();
+        await using var checkCommand = connection.CreateCommand();
+        checkCommand.CommandText = "SELECT is_system FROM roles WHERE id = $id";
+        Add(checkCommand, "$id", roleId);
+        var result = await checkCommand.ExecuteScalarAsync();
+        // An unknown role id is a silent no-op, not an error.
+        if (result is null)
+        {
+            return;
+        }
+
+        if (Convert.ToInt32(result, CultureInfo.InvariantCulture) != 0)
+        {
+            throw new InvalidOperationException("Systemrollen können nicht gelöscht werden.");
+        }
+
+        // A role still assigned to users is refused, so no user is left pointing at a missing
+        // role.
+        await using var usageCommand = connection.CreateCommand();
+        usageCommand.CommandText = "SELECT COUNT(*) FROM users WHERE role_id = $id";
+        Add(usageCommand, "$id", roleId);
+        if (Convert.ToInt32(await usageCommand.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0)
+        {
+            throw new InvalidOperationException("Diese Rolle ist noch Benutzern zugeordnet.");
+        }
+
+        await using var deleteCommand = connection.CreateCommand();
+        deleteCommand.CommandText = "DELETE FROM roles WHERE id = $id";
+        Add(deleteCommand, "$id", roleId);
+        await deleteCommand.ExecuteNonQueryAsync();
+    }
+
+    private static async Task EnsureRestaurantMenuCategoriesAsync(SqliteConnection connection)
+    {
+        await using (var count = connection.CreateCommand())
+        {
+            count.CommandText = "SELECT COUNT(*) FROM restaurant_menu_categories";
+            // Seeding runs only on an empty table, so defaults that users deleted are not
+            // re-created while any category remains.
+            if (Convert.ToInt32(await count.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0)
+            {
+                return;
+            }
+        }
+
+        for (var index = 0; index < DefaultRestaurantMenuCategories.Length; index++)
+        {
+            await using var command = connection.CreateCommand();
+            command.CommandText = """
+INSERT OR IGNORE INTO restaurant_menu_categories(name, sort_order, created_at, updated_at)
+VALUES($name, $sort_order, $created_at, $updated_at)
+""";
+            Add(command, "$name", DefaultRestaurantMenuCategories[index]);
+            // Sort orders step by ten (10, 20, 30), leaving gaps between defaults.
+            Add(command, "$sort_order", (index + 1) * 10);
+            Add(command, "$created_at", InstantText(DateTime.Now));
+            Add(command, "$updated_at", InstantText(DateTime.Now));
+            await command.ExecuteNonQueryAsync();
+        }
+    }
+
+    public async Task<List<CalendarRoomRow>> GetCalendarRoomsAsync(IReadOnlyList<CalendarPeriod> periods)
+    {
+        // Min and Max throw on an empty list, so callers must pass at least one period. The outer
+        // range filters bookings and blocks once, before the per-cell checks.
+        var startDate = periods.Min(period => period.StartDate);
+        var endDate = periods.Max(period => period.EndDate);
+        var rooms = await LoadAsync<Room>();
+        // Cancelled bookings never occupy calendar cells.
+        var bookings = (await LoadAsync<Booking>())
+            .Where(b => b.Status != BookingStatus.Cancelled && b.CheckinDate.Date < endDate && b.CheckoutDate.Date > startDate.Date)
+            .ToList();
+        var blocks = await GetRoomBlocksAsync(startDate, endDate);
+        var rows = new List<CalendarRoomRow>();
+        foreach (var room in rooms)
+        {
+            var cells = new List<CalendarPeriodCell>();
+            foreach (var period in periods)
+            {
+                var periodStart = period.StartDate;
+                var periodEnd = period.EndDate;
+                // Overlap is half-open: a stay counts when check-in is before the period end and
+                // checkout is after its start, so a guest leaving on the 5th is not shown in a
+                // period starting on the 5th. Blocks use the same test.
+                cells.Add(new CalendarPeriodCell(
+                    period,
+                    bookings
+                        .Where(b => b.RoomId == room.Id && b.CheckinDate.Date < periodEnd && b.CheckoutDate.Date > periodStart)
+                        .ToList(),
+                    blocks.Any(b => b.RoomId == room.Id && b.StartDate < periodEnd && b.EndDate > periodStart)));
+            }
+
+            rows.Add(new CalendarRoomRow(room, cells));
+        }
+
+        return rows;
+    }
+
+    private sealed record RoomBlockRecord(int RoomId, DateTime StartDate, DateTime EndDate);
+}
