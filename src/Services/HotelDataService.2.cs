@@ -68,43 +68,4 @@ VALUES($name, $sort_order, $created_at, $updated_at)
             await command.ExecuteNonQueryAsync();
         }
     }
-
-    public async Task<List<CalendarRoomRow>> GetCalendarRoomsAsync(IReadOnlyList<CalendarPeriod> periods)
-    {
-        // Min and Max throw on an empty list, so callers must pass at least one period. The outer
-        // range filters bookings and blocks once, before the per-cell checks.
-        var startDate = periods.Min(period => period.StartDate);
-        var endDate = periods.Max(period => period.EndDate);
-        var rooms = await LoadAsync<Room>();
-        // Cancelled bookings never occupy calendar cells.
-        var bookings = (await LoadAsync<Booking>())
-            .Where(b => b.Status != BookingStatus.Cancelled && b.CheckinDate.Date < endDate && b.CheckoutDate.Date > startDate.Date)
-            .ToList();
-        var blocks = await GetRoomBlocksAsync(startDate, endDate);
-        var rows = new List<CalendarRoomRow>();
-        foreach (var room in rooms)
-        {
-            var cells = new List<CalendarPeriodCell>();
-            foreach (var period in periods)
-            {
-                var periodStart = period.StartDate;
-                var periodEnd = period.EndDate;
-                // Overlap is half-open: a stay counts when check-in is before the period end and
-                // checkout is after its start, so a guest leaving on the 5th is not shown in a
-                // period starting on the 5th. Blocks use the same test.
-                cells.Add(new CalendarPeriodCell(
-                    period,
-                    bookings
-                        .Where(b => b.RoomId == room.Id && b.CheckinDate.Date < periodEnd && b.CheckoutDate.Date > periodStart)
-                        .ToList(),
-                    blocks.Any(b => b.RoomId == room.Id && b.StartDate < periodEnd && b.EndDate > periodStart)));
-            }
-
-            rows.Add(new CalendarRoomRow(room, cells));
-        }
-
-        return rows;
-    }
-
-    private sealed record RoomBlockRecord(int RoomId, DateTime StartDate, DateTime EndDate);
 }

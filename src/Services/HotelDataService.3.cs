@@ -25,9 +25,10 @@ public sealed partial class HotelDataService
         var startDate = periods.Min(period => period.StartDate).Date;
         var endDate = periods.Max(period => period.EndDate).Date;
         // Half-open overlap: a stay counts only if check-in is before the window end and check-out
-        // after its start, so a guest leaving on the start day is excluded.
+        // after its start, so a guest leaving on the start day is excluded. Cancelled bookings
+        // never occupy calendar cells.
         var relevantBookings = bookings
-            .Where(b => b.CheckinDate.Date < endDate && b.CheckoutDate.Date > startDate)
+            .Where(b => b.Status != BookingStatus.Cancelled && b.CheckinDate.Date < endDate && b.CheckoutDate.Date > startDate)
             .ToList();
         var roomBlocks = await GetRoomBlocksAsync(startDate, endDate);
 

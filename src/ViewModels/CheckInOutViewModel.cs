@@ -6,7 +6,7 @@ using RoomPilot.Services;
 namespace RoomPilot.ViewModels;
 
 /// <summary>
-/// Lists arriving guests (status New, by check-in date) and in-house guests (CheckedIn, by
+/// Lists arriving guests (status Reserved, by check-in date) and in-house guests (CheckedIn, by
 /// check-out date) within the chosen date range.
 /// </summary>
 public sealed class CheckInOutViewModel : ModuleViewModelBase
@@ -54,7 +54,7 @@ public sealed class CheckInOutViewModel : ModuleViewModelBase
     public override async Task LoadAsync()
     {
         var bookings = await DataService.GetBookingsAsync();
-        Replace(Arrivals, bookings.Where(b => b.Status == BookingStatus.New && DateFilterMatches(b.CheckinDate)).OrderBy(b => b.CheckinDate));
+        Replace(Arrivals, bookings.Where(b => b.Status == BookingStatus.Reserved && DateFilterMatches(b.CheckinDate)).OrderBy(b => b.CheckinDate));
         Replace(InHouse, bookings.Where(b => b.Status == BookingStatus.CheckedIn && DateFilterMatches(b.CheckoutDate)).OrderBy(b => b.CheckoutDate));
         // Reselects the first row after each load, since the old selections may no longer be in
         // the lists.

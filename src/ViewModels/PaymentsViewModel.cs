@@ -328,11 +328,11 @@ public sealed class PaymentsViewModel : ModuleViewModelBase
 
     private bool PaymentSearchMatches(Booking booking, string query)
     {
-        if (SearchHelper.BookingMatches(booking, query)) return true;
+        if (DashboardSearch.BookingMatches(booking, query)) return true;
         if (!_paymentsByBookingId.TryGetValue(booking.Id, out var payments)) return false;
         // A booking also matches when any of its payments has a payment date or creation date
         // matching the query.
-        return payments.Any(payment => SearchHelper.DateMatches(payment.PaymentDate, query) || SearchHelper.DateMatches(payment.CreatedAt, query));
+        return payments.Any(payment => DashboardSearch.DateMatches(payment.PaymentDate, query) || DashboardSearch.DateMatches(payment.CreatedAt, query));
     }
 
     private void OnPaymentPagingChanged()

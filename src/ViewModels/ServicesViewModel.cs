@@ -57,7 +57,7 @@ public sealed class ServicesViewModel : ModuleViewModelBase
 
         // Same check-in date falls back to booking number, descending.
         var filtered = _allBookings
-            .Where(booking => BookingSearchEngine.BookingMatches(booking, query))
+            .Where(booking => DashboardSearch.BookingMatches(booking, query))
             .OrderByDescending(booking => booking.CheckinDate)
             .ThenByDescending(booking => booking.BookingNumber)
             .ToList();

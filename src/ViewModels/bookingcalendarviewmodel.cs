@@ -87,7 +87,7 @@ public sealed class BookingCalendarViewModel : ModuleViewModelBase
         StartDate = AlignStartDate(StartDate);
         var periods = BuildPeriods();
         Replace(PeriodHeaders, periods);
-        Replace(Rows, await DataService.GetCalendarRowsAsync(periods));
+        Replace(Rows, await DataService.GetCalendarRoomsAsync(periods));
         OnPropertyChanged(nameof(PeriodText));
     }
 
