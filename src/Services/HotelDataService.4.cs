@@ -36,7 +36,7 @@ public sealed partial class HotelDataService
 
         object? result = await cmd.ExecuteScalarAsync();
         // A SQL NULL result, such as SUM over no rows, comes back as 0.
-        return Convert.ToDecimal(result ?? 0m, CultureInfo.InvariantCulture);
+        return result is null or DBNull ? 0m : Convert.ToDecimal(result, CultureInfo.InvariantCulture);
     }
 
     public async Task<string?> GetScalarStringAsync(SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
+using System.IO;
 using Microsoft.Data.Sqlite;
 using RoomPilot.Models;
 

@@ -1,5 +1,6 @@
 using RoomPilot.Models;
 using RoomPilot.Services;
+using Xunit;
 
 namespace RoomPilot.Tests;
 

@@ -12,7 +12,8 @@ public sealed class TestDatabase
     {
         Folder = Path.Combine(Path.GetTempPath(), "roompilot-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "roompilot-tests", "config"));
+        var config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "roompilot-tests", "config")).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Service = new HotelDataService(Path.Combine(Folder, "roompilot.db"));
         Service.InitializeAsync().GetAwaiter().GetResult();
     }

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RoomPilot.Views;
+
+public partial class BookingsView : UserControl
+{
+    public BookingsView()
+    {
+        InitializeComponent();
+    }
+}

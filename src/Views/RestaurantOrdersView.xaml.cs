@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RoomPilot.Views;
+
+public partial class RestaurantOrdersView : UserControl
+{
+    public RestaurantOrdersView()
+    {
+        InitializeComponent();
+    }
+}
