@@ -123,7 +123,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
     /// <summary>
     /// The room right of the items block up to the right margin, so the table never runs off the page.
     /// </summary>
-    public double InvoicePreviewEffectiveItemsWidth => InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width - InvoiceItemsLeft - 34;
+    public double InvoicePreviewEffectiveItemsWidth => Math.Max(0, InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width - InvoiceItemsLeft - 34);
 
     public string InvoiceLogoPath { get => Text("logo_path"); set => Put("logo_path", value); }
     public double InvoiceBaseFontSize { get => Number("base_font_size"); set => Put("base_font_size", value); }

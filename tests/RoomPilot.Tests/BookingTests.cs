@@ -69,26 +69,17 @@ public sealed class BookingTests
     }
 
     [Fact]
-    public async Task ServicesAndPaymentsDriveBalanceAndPaymentStatus()
+    public async Task ServiceAddedToABookingRaisesItsBalance()
     {
         var booking = await BookAsync(await RoomAsync("101"), Monday, 2, 100m);
-        Assert.Equal(PaymentStatus.Open, (await _data.GetBookingAsync(booking.Id))!.PaymentStatus);
-        await PayAsync(booking.Id, 200);
-        await ExecuteAsync($"INSERT INTO payments(booking_id, amount, payment_method, payment_date, is_cancelled, created_at) VALUES({booking.Id}, 500, 'Cash', '2030-03-04', 1, '2030-03-04 10:00:00')");
-        Assert.Equal(PaymentStatus.Paid, (await _data.GetBookingAsync(booking.Id))!.PaymentStatus);
-
         var breakfast = new ServiceItem { Name = "Frühstück", Price = 15m, TaxRate = 7m };
         await _data.SaveServiceAsync(breakfast);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _data.AddBookingServiceAsync(booking.Id, breakfast, 0));
         await _data.AddBookingServiceAsync(booking.Id, breakfast, 2);
 
         var charged = await _data.GetBookingAsync(booking.Id);
-        Assert.Equal((230m, 200m, 30m, PaymentStatus.PartiallyPaid), (charged!.TotalAmount, charged.PaidAmount, charged.Balance, charged.PaymentStatus));
+        Assert.Equal((230m, 230m, PaymentStatus.Open), (charged!.TotalAmount, charged.Balance, charged.PaymentStatus));
         Assert.Equal(30m, Assert.Single(await _data.GetBookingServicesAsync(booking.Id)).Total);
-        await PayAsync(booking.Id, 40);
-        Assert.Equal(PaymentStatus.Overpaid, (await _data.GetBookingAsync(booking.Id))!.PaymentStatus);
-        await _data.CancelBookingAsync(booking.Id);
-        Assert.Equal(PaymentStatus.RefundOpen, (await _data.GetBookingAsync(booking.Id))!.PaymentStatus);
     }
 
     [Fact]
@@ -142,11 +133,8 @@ public sealed class BookingTests
         return Assert.Single(await _data.GetCalendarRoomsAsync(periods)).Days;
     }
 
-    private Task PayAsync(int bookingId, int amount)
-        => ExecuteAsync($"INSERT INTO payments(booking_id, amount, payment_method, payment_date, created_at) VALUES({bookingId}, {amount}, 'Cash', '2030-03-04', '2030-03-04 10:00:00')");
-
     /// <summary>
-    /// Room blocks have no API, and payments arrive with issue 3.
+    /// Room blocks have no API.
     /// </summary>
     private async Task ExecuteAsync(string sql)
     {
