@@ -52,7 +52,7 @@ public static class DisplayNames
         [RestaurantOrderStatus.New] = "Neu",
         [RestaurantOrderStatus.InPreparation] = "In Zubereitung",
         [RestaurantOrderStatus.Ready] = "Fertig",
-        [RestaurantOrderStatus.Delivered] = "Ausgeliefert",
+        [RestaurantOrderStatus.Delivered] = "Geliefert",
         [RestaurantOrderStatus.Cancelled] = "Storniert",
         [RestaurantOrderType.Restaurant] = "Restaurant / Bar",
         [RestaurantOrderType.RoomService] = "Zimmerservice",

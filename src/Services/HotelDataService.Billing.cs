@@ -67,18 +67,14 @@ WHERE id = $id
     {
         var booking = await GetBookingAsync(bookingId) ?? throw new InvalidOperationException("Die Buchung wurde nicht gefunden.");
         var guest = await GetGuestAsync(booking.GuestId);
-        var numberStart = GetSetting(await GetSettingsAsync(), "invoice_prefix", "R") + DateTime.Today.Year.ToString(CultureInfo.InvariantCulture) + "-";
+        var prefix = GetSetting(await GetSettingsAsync(), "invoice_prefix", "R") + DateTime.Today.Year.ToString(CultureInfo.InvariantCulture) + "-";
         int invoiceId;
         await using (var connection = await OpenConnectionAsync())
         {
-            var lastNumber = await GetScalarIntAsync(connection, """
-SELECT COALESCE(MAX(CAST(substr(invoice_number, length($start) + 1) AS INTEGER)), 0)
-FROM invoices WHERE substr(invoice_number, 1, length($start)) = $start
-""", ("$start", numberStart));
             invoiceId = await InsertAsync(connection, """
 INSERT INTO invoices(invoice_number, booking_id, invoice_date, guest_name, guest_address, status, created_at, updated_at)
 VALUES($number, $booking_id, $date, $guest_name, $guest_address, $status, $now, $now)
-""", ("$number", numberStart + (lastNumber + 1).ToString("0000", CultureInfo.InvariantCulture)), ("$booking_id", bookingId),
+""", ("$number", await NextNumberAsync(connection, "invoices", "invoice_number", prefix)), ("$booking_id", bookingId),
                 ("$date", DateText(DateTime.Today)), ("$guest_name", booking.GuestName),
                 ("$guest_address", guest is null ? string.Empty : JoinAddressLines($"{guest.Street}\n{guest.PostalCode} {guest.City}\n{guest.Country}")),
                 ("$status", InvoiceStatus.Open), ("$now", InstantText(DateTime.Now)));
@@ -145,14 +141,19 @@ WHERE id = $id
 
         await using var connection = await OpenConnectionAsync();
         async Task<decimal> SumAsync(string sql) => Math.Round(await GetScalarDecimalAsync(connection, sql,
-            ("$from", DateText(start)), ("$end", DateText(end)), ("$cancelled", RestaurantOrderStatus.Cancelled)), 2);
+            ("$from", DateText(start)), ("$end", DateText(end)), ("$cancelled", RestaurantOrderStatus.Cancelled), ("$cancelled_booking", BookingStatus.Cancelled)), 2);
         var activeRooms = await GetScalarIntAsync(connection, "SELECT COUNT(*) FROM rooms WHERE is_active = 1");
         return new ReportSummary
         {
             FromDate = start,
             ToDate = to.Date,
             RoomRevenue = stays.Sum(b => NightsInRange(b) * b.NightlyPrice),
-            ServiceRevenue = await SumAsync("SELECT COALESCE(SUM(quantity * unit_price), 0) FROM booking_services WHERE restaurant_order_id IS NULL AND created_at >= $from AND created_at < $end"),
+            // Like their nights, services of cancelled bookings are never charged.
+            ServiceRevenue = await SumAsync("""
+SELECT COALESCE(SUM(quantity * unit_price), 0) FROM booking_services
+WHERE restaurant_order_id IS NULL AND created_at >= $from AND created_at < $end
+  AND booking_id NOT IN (SELECT id FROM bookings WHERE status = $cancelled_booking)
+"""),
             RestaurantRevenue = await SumAsync("""
 SELECT COALESCE(SUM(i.quantity * i.unit_price), 0) FROM restaurant_order_items i JOIN restaurant_orders o ON o.id = i.order_id
 WHERE o.status <> $cancelled AND o.created_at >= $from AND o.created_at < $end

@@ -180,6 +180,19 @@ VALUES($name, $room_type, $adults, $children, $price, 'WLAN, TV, Dusche')
         command.Parameters.Add(parameter);
     }
 
+    /// <summary>
+    /// The prefix and one more than the highest running number under it (B2026-0001); table and
+    /// column are constants of the callers.
+    /// </summary>
+    private async Task<string> NextNumberAsync(SqliteConnection connection, string table, string column, string prefix, string format = "0000")
+    {
+        var last = await GetScalarIntAsync(connection, $"""
+SELECT COALESCE(MAX(CAST(substr({column}, length($prefix) + 1) AS INTEGER)), 0)
+FROM {table} WHERE substr({column}, 1, length($prefix)) = $prefix
+""", ("$prefix", prefix));
+        return prefix + (last + 1).ToString(format, CultureInfo.InvariantCulture);
+    }
+
     private static string ReadText(DbDataReader reader, string column)
     {
         var ordinal = reader.GetOrdinal(column);

@@ -49,7 +49,8 @@ WHERE id = $id
             throw new InvalidOperationException("Bitte einen Gast auswählen.");
         }
 
-        if (!await CanRoomWorkBetweenAsync(booking.RoomId, booking.CheckinDate, booking.CheckoutDate, booking.Id))
+        // A cancelled booking occupies nothing, so its notes can be edited after the room was let again.
+        if (booking.Status != BookingStatus.Cancelled && !await CanRoomWorkBetweenAsync(booking.RoomId, booking.CheckinDate, booking.CheckoutDate, booking.Id))
         {
             throw new InvalidOperationException("Das Zimmer ist im gewählten Zeitraum nicht verfügbar.");
         }
@@ -72,12 +73,8 @@ WHERE id = $id
             return;
         }
 
-        var numberStart = GetSetting(await GetSettingsAsync(), "booking_prefix", "B") + DateTime.Today.Year.ToString(CultureInfo.InvariantCulture) + "-";
-        var lastNumber = await GetScalarIntAsync(connection, """
-SELECT COALESCE(MAX(CAST(substr(booking_number, length($start) + 1) AS INTEGER)), 0)
-FROM bookings WHERE substr(booking_number, 1, length($start)) = $start
-""", ("$start", numberStart));
-        booking.BookingNumber = numberStart + (lastNumber + 1).ToString("0000", CultureInfo.InvariantCulture);
+        var prefix = GetSetting(await GetSettingsAsync(), "booking_prefix", "B") + DateTime.Today.Year.ToString(CultureInfo.InvariantCulture) + "-";
+        booking.BookingNumber = await NextNumberAsync(connection, "bookings", "booking_number", prefix);
         booking.Id = await InsertAsync(connection, """
 INSERT INTO bookings(booking_number, guest_id, room_id, checkin_date, checkout_date, adults, children, nightly_price, status, notes, created_at, updated_at)
 VALUES($number, $guest_id, $room_id, $checkin, $checkout, $adults, $children, $nightly_price, $status, $notes, $now, $now)

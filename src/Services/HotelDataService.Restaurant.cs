@@ -1,4 +1,3 @@
-using System.Globalization;
 using Microsoft.Data.Sqlite;
 using RoomPilot.Models;
 
@@ -173,14 +172,12 @@ WHERE id = $id
         var now = InstantText(DateTime.Now);
         await using var connection = await OpenConnectionAsync();
         await using var transaction = connection.BeginTransaction();
-        // Order numbers are "O" + day + "-" + that day's running number (O20260315-001); orders are
-        // never deleted, only cancelled, so the day's count gives the next number.
-        var prefix = $"O{DateTime.Now:yyyyMMdd}-";
-        var count = await GetScalarIntAsync(connection, "SELECT COUNT(*) FROM restaurant_orders WHERE order_number LIKE $prefix || '%'", ("$prefix", prefix));
+        // Order numbers run per day: O20260315-001.
+        var number = await NextNumberAsync(connection, "restaurant_orders", "order_number", $"O{DateTime.Now:yyyyMMdd}-", "000");
         var orderId = await InsertAsync(connection, """
 INSERT INTO restaurant_orders(order_number, order_type, settlement_type, table_number, room_id, booking_id, guest_name, status, notes, created_at, updated_at)
 VALUES($number, $type, $settlement, $table, $room_id, $booking_id, $guest, $status, $notes, $now, $now)
-""", ("$number", prefix + (count + 1).ToString("000", CultureInfo.InvariantCulture)), ("$type", order.OrderType), ("$settlement", order.SettlementType),
+""", ("$number", number), ("$type", order.OrderType), ("$settlement", order.SettlementType),
             ("$table", order.TableNumber.Trim()), ("$room_id", order.RoomId), ("$booking_id", order.BookingId), ("$guest", order.GuestName),
             ("$status", RestaurantOrderStatus.New), ("$notes", order.Notes), ("$now", now));
         foreach (var line in order.Items)
@@ -210,6 +207,12 @@ VALUES($number, $type, $settlement, $table, $room_id, $booking_id, $guest, $stat
     public async Task SetRestaurantOrderStatusAsync(int orderId, RestaurantOrderStatus status)
     {
         await using var connection = await OpenConnectionAsync();
+        // Cancelling took the room charge off the booking; reopening would leave the order unbilled.
+        if (await GetScalarStringAsync(connection, "SELECT status FROM restaurant_orders WHERE id = $id", ("$id", orderId)) == nameof(RestaurantOrderStatus.Cancelled))
+        {
+            throw new InvalidOperationException("Eine stornierte Bestellung kann nicht mehr geändert werden.");
+        }
+
         await using var transaction = connection.BeginTransaction();
         await InsertAsync(connection, "UPDATE restaurant_orders SET status = $status, updated_at = $now WHERE id = $id", ("$status", status), ("$now", InstantText(DateTime.Now)), ("$id", orderId));
         if (status == RestaurantOrderStatus.Cancelled)

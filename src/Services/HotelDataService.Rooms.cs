@@ -57,12 +57,18 @@ public sealed partial class HotelDataService
             return;
         }
 
+        var oldStatus = await GetScalarStringAsync(connection, "SELECT status FROM rooms WHERE id = $id", ("$id", room.Id));
         await InsertAsync(connection, """
 UPDATE rooms SET room_number = $room_number, room_name = $room_name, floor = $floor, room_type = $room_type,
-    capacity_adults = $adults, capacity_children = $children, base_price = $price, status = $status, equipment = $equipment,
+    capacity_adults = $adults, capacity_children = $children, base_price = $price, equipment = $equipment,
     description = $description, image_path = $image_path, is_active = $is_active, updated_at = $now
 WHERE id = $id
 """, [.. RoomValues(room), ("$id", room.Id)]);
+        // A status set on the Rooms page is logged and reaches housekeeping like any other.
+        if (oldStatus != room.Status.ToString())
+        {
+            await SetRoomStatusAsync(room.Id, room.Status, string.Empty, "Zimmer");
+        }
     }
 
     public async Task<List<RoomTemplate>> GetRoomTemplatesAsync()

@@ -246,7 +246,7 @@ public sealed partial class MobileAppServer : IAsyncDisposable
                 return MobileHttpResponse.NoContent();
             }),
             ("GET", ["restaurant", "orders"]) => await AllowedAsync(user, ["KitchenOrders", OrderRight(OrderType(query))], async () =>
-                MobileHttpResponse.Json(200, await _dataService.GetRestaurantOrdersAsync(OrderType(query), false))),
+                MobileHttpResponse.Json(200, await _dataService.GetRestaurantOrdersAsync(OrderType(query), true))),
             ("POST", ["restaurant", "orders", var text, "status"]) when int.TryParse(text, out var orderId) => await AllowedAsync(user, ["KitchenOrders", OrderRight(await GetOrderTypeAsync(orderId))], async () =>
             {
                 var body = Read<StatusRequest<RestaurantOrderStatus>>(request);

@@ -95,6 +95,7 @@ public sealed class BillingTests
         var today = DateTime.Today;
         var booking = await BookAsync("101", today.AddDays(-1), 3, 100m);
         var cancelled = await BookAsync("102", today, 1, 70m);
+        await AddServiceAsync(cancelled.Id, "Parken", 10m, 19m, 1);
         await Data.CancelBookingAsync(cancelled.Id);
         await AddServiceAsync(booking.Id, "Frühstück", 15m, 19m, 2);
         await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = 100m });
@@ -125,19 +126,14 @@ public sealed class BillingTests
         Assert.Contains("Auslastung %;21,4", csv);
     }
 
+    // Open, PartiallyPaid and Paid are taken by the payment test above.
     [Theory]
-    [InlineData(0, false, PaymentStatus.Open)]
-    [InlineData(50, false, PaymentStatus.PartiallyPaid)]
-    [InlineData(200, false, PaymentStatus.Paid)]
     [InlineData(250, false, PaymentStatus.Overpaid)]
     [InlineData(50, true, PaymentStatus.RefundOpen)]
     public async Task PaymentStatusFollowsThePaidAmount(int paid, bool cancelBooking, PaymentStatus expected)
     {
         var booking = await BookAsync("101", DateTime.Today, 2, 100m);
-        if (paid > 0)
-        {
-            await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = paid });
-        }
+        await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = paid });
 
         if (cancelBooking)
         {

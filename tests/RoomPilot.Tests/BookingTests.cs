@@ -38,6 +38,7 @@ public sealed class BookingTests
         await _data.CancelBookingAsync(first.Id);
         var second = await BookAsync(roomId, Monday.AddDays(2), 2, 90m);
         Assert.Equal($"B{DateTime.Today.Year}-0002", second.BookingNumber);
+        await _data.SaveBookingAsync((await _data.GetBookingAsync(first.Id))!);
     }
 
     [Fact]

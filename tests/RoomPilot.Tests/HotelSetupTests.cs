@@ -69,15 +69,18 @@ public sealed class HotelSetupTests
     public async Task HousekeepingStatusChangeWritesTheRoomAndRaisesTheEvent()
     {
         await _data.CreateRoomRangeAsync(1, 101, 10, RoomType.Single, 1, 0, 69m, "");
-        var roomId = (await _data.GetRoomsAsync(false))[0].Id;
+        var room = (await _data.GetRoomsAsync(false))[0];
         var raised = 0;
         _data.HousekeepingChanged += (_, _) => raised++;
 
-        await _data.SetRoomStatusAsync(roomId, RoomStatus.DirtyAvailable, "Abreise", "Test");
+        await _data.SetRoomStatusAsync(room.Id, RoomStatus.DirtyAvailable, "Abreise", "Test");
 
         Assert.Equal(1, raised);
         var item = Assert.Single(await _data.GetHousekeepingItemsAsync());
         Assert.Equal((RoomStatus.DirtyAvailable, "Normal", "Einzelzimmer"), (item.Status, item.Priority, item.RoomType));
+        room.Status = RoomStatus.Defective;
+        await _data.SaveRoomAsync(room);
+        Assert.Equal((2, RoomStatus.Defective), (raised, Assert.Single(await _data.GetHousekeepingItemsAsync()).Status));
     }
 
     [Fact]

@@ -119,6 +119,7 @@ public sealed class RestaurantTests
 
         await _service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Cancelled);
         Assert.Equal(balance, (await _service.GetBookingAsync(booking.Id))!.Balance);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Delivered));
     }
 
     [Fact]
