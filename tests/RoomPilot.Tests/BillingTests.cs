@@ -16,7 +16,7 @@ public sealed class BillingTests
     [Fact]
     public async Task PaymentIsAddedCorrectedAndRemovedWithTheBookingFollowing()
     {
-        var booking = await BookAsync("101", DateTime.Today, 2, 100m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 2, 100m);
 
         var payment = new Payment { BookingId = booking.Id, Amount = 50m, PaymentMethod = PaymentMethod.CreditCard, Reference = "TX-1" };
         await Data.AddPaymentAsync(payment);
@@ -36,7 +36,7 @@ public sealed class BillingTests
     [Fact]
     public async Task InvoiceIsCreatedFromBookingUpdatedAfterANewServiceAndCancelled()
     {
-        var booking = await BookAsync("101", DateTime.Today, 2, 100m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 2, 100m);
         await AddServiceAsync(booking.Id, "Frühstück", 15m, 19m, 2);
         await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = 100m });
 
@@ -64,7 +64,7 @@ public sealed class BillingTests
     [Fact]
     public async Task ExportedHtmlAndPreviewFollowTheTemplateSettings()
     {
-        var booking = await BookAsync("101", DateTime.Today, 1, 80m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 1, 80m);
         var invoice = await Data.CreateInvoiceAsync(booking.Id);
         await Data.SaveSettingAsync("hotel_address", "Seeweg 3,\n 54321 Seestadt, ,");
         await Data.SaveSettingAsync(InvoiceTemplateStore.TemplateKey(InvoiceTemplateStore.DefaultTemplateName, "show_totals"), "false");
@@ -93,8 +93,8 @@ public sealed class BillingTests
     public async Task ReportSummarisesARangeWithStaysAndOneWithout()
     {
         var today = DateTime.Today;
-        var booking = await BookAsync("101", today.AddDays(-1), 3, 100m);
-        var cancelled = await BookAsync("102", today, 1, 70m);
+        var booking = await _database.BookAsync("101", today.AddDays(-1), 3, 100m);
+        var cancelled = await _database.BookAsync("102", today, 1, 70m);
         await AddServiceAsync(cancelled.Id, "Parken", 10m, 19m, 1);
         await Data.CancelBookingAsync(cancelled.Id);
         await AddServiceAsync(booking.Id, "Frühstück", 15m, 19m, 2);
@@ -132,7 +132,7 @@ public sealed class BillingTests
     [InlineData(50, true, PaymentStatus.RefundOpen)]
     public async Task PaymentStatusFollowsThePaidAmount(int paid, bool cancelBooking, PaymentStatus expected)
     {
-        var booking = await BookAsync("101", DateTime.Today, 2, 100m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 2, 100m);
         await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = paid });
 
         if (cancelBooking)
@@ -146,7 +146,7 @@ public sealed class BillingTests
     [Fact]
     public async Task TokensAreFilledInCustomAndFooterTexts()
     {
-        var booking = await BookAsync("101", DateTime.Today, 1, 80m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 1, 80m);
         var invoice = await Data.CreateInvoiceAsync(booking.Id);
         await Data.SaveSettingAsync("hotel_name", "Hotel Linde & Co");
         await Data.SaveSettingAsync("hotel_email", "info@linde.example");
@@ -166,24 +166,13 @@ public sealed class BillingTests
     [Fact]
     public async Task TemplateValuesFallBackToLegacyKeys()
     {
-        var booking = await BookAsync("101", DateTime.Today, 1, 80m);
+        var booking = await _database.BookAsync("101", DateTime.Today, 1, 80m);
         var invoice = await Data.CreateInvoiceAsync(booking.Id);
         await Data.SaveSettingAsync("invoice_items_left", "50");
         Assert.Equal(50, (await Data.BuildInvoicePreviewDocumentAsync(invoice.Id, InvoiceTemplateStore.DefaultTemplateName, "")).InvoiceItemsLeft);
 
         await Data.SaveSettingAsync(InvoiceTemplateStore.TemplateKey(InvoiceTemplateStore.DefaultTemplateName, "items_left"), "80");
         Assert.Equal(80, (await Data.BuildInvoicePreviewDocumentAsync(invoice.Id, InvoiceTemplateStore.DefaultTemplateName, "")).InvoiceItemsLeft);
-    }
-
-    private async Task<Booking> BookAsync(string roomNumber, DateTime checkin, int nights, decimal nightlyPrice)
-    {
-        var room = new Room { RoomNumber = roomNumber, BasePrice = nightlyPrice };
-        await Data.SaveRoomAsync(room);
-        var guest = new Guest { FirstName = "Erika", LastName = "Muster", Street = "Hauptstr. 1", PostalCode = "12345", City = "Berlin", Country = "Deutschland" };
-        await Data.SaveGuestAsync(guest);
-        var booking = new Booking { GuestId = guest.Id, RoomId = room.Id, CheckinDate = checkin, CheckoutDate = checkin.AddDays(nights), NightlyPrice = nightlyPrice };
-        await Data.SaveBookingAsync(booking);
-        return booking;
     }
 
     private async Task AddServiceAsync(int bookingId, string name, decimal price, decimal taxRate, decimal quantity)

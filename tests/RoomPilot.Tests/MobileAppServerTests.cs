@@ -140,7 +140,7 @@ public sealed class MobileAppServerTests : IAsyncLifetime
     [Fact]
     public async Task FrontDeskListsBookings()
     {
-        var booking = await CreateBookingAsync();
+        var booking = await _database.BookAsync("201", DateTime.Today, 2, 90m);
         var token = await SignInAsync("Rezeption");
 
         var (_, bookings) = await SendAsync("GET", "/bookings", token: token);
@@ -152,7 +152,7 @@ public sealed class MobileAppServerTests : IAsyncLifetime
     [Fact]
     public async Task CheckInPaymentAndInvoiceAreRefusedWhileUnlicensed()
     {
-        var booking = await CreateBookingAsync();
+        var booking = await _database.BookAsync("201", DateTime.Today, 2, 90m);
         var token = await SignInAsync("Rezeption");
 
         var (checkIn, message) = await SendAsync("POST", $"/bookings/{booking.Id}/check-in", new { }, token);
@@ -200,16 +200,5 @@ public sealed class MobileAppServerTests : IAsyncLifetime
         await CreateUserAsync(username, roleName);
         var (_, login) = await SendAsync("POST", "/login", new { username, password = Password, deviceToken = await PairAsync(), deviceName = "Handy" });
         return login.GetProperty("token").GetString()!;
-    }
-
-    private async Task<Booking> CreateBookingAsync()
-    {
-        var room = new Room { RoomNumber = "201", BasePrice = 90m };
-        await Service.SaveRoomAsync(room);
-        var guest = new Guest { FirstName = "Erika", LastName = "Muster" };
-        await Service.SaveGuestAsync(guest);
-        var booking = new Booking { GuestId = guest.Id, RoomId = room.Id, CheckinDate = DateTime.Today, CheckoutDate = DateTime.Today.AddDays(2), NightlyPrice = 90m };
-        await Service.SaveBookingAsync(booking);
-        return booking;
     }
 }

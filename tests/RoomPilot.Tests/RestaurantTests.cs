@@ -6,12 +6,14 @@ namespace RoomPilot.Tests;
 
 public sealed class RestaurantTests
 {
-    private readonly HotelDataService _service = new TestDatabase().Service;
+    private readonly TestDatabase _database = new();
+
+    private HotelDataService Service => _database.Service;
 
     [Fact]
     public async Task SeededCategoriesComeInSortOrder()
     {
-        var categories = await _service.GetRestaurantMenuCategoriesAsync();
+        var categories = await Service.GetRestaurantMenuCategoriesAsync();
 
         Assert.Equal(["Vorspeise", "Hauptgericht", "Dessert", "Getränke", "Bar"], categories.Select(category => category.Name));
     }
@@ -20,36 +22,36 @@ public sealed class RestaurantTests
     public async Task RenamedCategoryTakesItsItemsAlongAndDeletedOneHandsThemToTheFirstCategory()
     {
         var category = new RestaurantMenuCategoryRecord { Name = "Snacks" };
-        await _service.SaveRestaurantMenuCategoryAsync(category);
+        await Service.SaveRestaurantMenuCategoryAsync(category);
         var item = new RestaurantMenuItem { Name = "Nüsse", Category = "Snacks", Price = 3m };
-        await _service.SaveRestaurantMenuItemAsync(item);
+        await Service.SaveRestaurantMenuItemAsync(item);
 
         category.Name = "Kleinigkeiten";
-        await _service.SaveRestaurantMenuCategoryAsync(category);
+        await Service.SaveRestaurantMenuCategoryAsync(category);
         Assert.Equal(60, category.SortOrder);
-        Assert.Equal("Kleinigkeiten", (await _service.GetRestaurantMenuItemsAsync(false)).Single().Category);
+        Assert.Equal("Kleinigkeiten", (await Service.GetRestaurantMenuItemsAsync(false)).Single().Category);
 
-        await _service.DeleteRestaurantMenuCategoryAsync(category.Id);
-        Assert.DoesNotContain(await _service.GetRestaurantMenuCategoriesAsync(), record => record.Id == category.Id);
-        Assert.Equal("Vorspeise", (await _service.GetRestaurantMenuItemsAsync(false)).Single().Category);
+        await Service.DeleteRestaurantMenuCategoryAsync(category.Id);
+        Assert.DoesNotContain(await Service.GetRestaurantMenuCategoriesAsync(), record => record.Id == category.Id);
+        Assert.Equal("Vorspeise", (await Service.GetRestaurantMenuItemsAsync(false)).Single().Category);
     }
 
     [Fact]
     public async Task CategoryNameTakenInOtherCaseIsRefused()
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.SaveRestaurantMenuCategoryAsync(new RestaurantMenuCategoryRecord { Name = "bar" }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Service.SaveRestaurantMenuCategoryAsync(new RestaurantMenuCategoryRecord { Name = "bar" }));
     }
 
     [Fact]
     public async Task ActiveOnlyListLeavesInactiveItemsOut()
     {
         var soup = new RestaurantMenuItem { Name = "Suppe", Category = "Vorspeise", Price = 6.5m, TaxRate = 7m };
-        await _service.SaveRestaurantMenuItemAsync(soup);
-        await _service.SaveRestaurantMenuItemAsync(new RestaurantMenuItem { Name = "Alte Suppe", Category = "Vorspeise", IsActive = false });
+        await Service.SaveRestaurantMenuItemAsync(soup);
+        await Service.SaveRestaurantMenuItemAsync(new RestaurantMenuItem { Name = "Alte Suppe", Category = "Vorspeise", IsActive = false });
 
         Assert.True(soup.Id > 0);
-        Assert.Equal(2, (await _service.GetRestaurantMenuItemsAsync(false)).Count);
-        var active = Assert.Single(await _service.GetRestaurantMenuItemsAsync(true));
+        Assert.Equal(2, (await Service.GetRestaurantMenuItemsAsync(false)).Count);
+        var active = Assert.Single(await Service.GetRestaurantMenuItemsAsync(true));
         Assert.Equal(("Suppe", 6.5m, 7m), (active.Name, active.Price, active.TaxRate));
     }
 
@@ -57,9 +59,9 @@ public sealed class RestaurantTests
     public async Task TableOrderTakesMenuPricesKeepsFreeLinesAndIsListedForItsType()
     {
         var schnitzel = new RestaurantMenuItem { Name = "Schnitzel", Category = "Hauptgericht", Price = 18.5m, TaxRate = 19m };
-        await _service.SaveRestaurantMenuItemAsync(schnitzel);
+        await Service.SaveRestaurantMenuItemAsync(schnitzel);
 
-        var saved = await _service.CreateRestaurantOrderAsync(new RestaurantOrder
+        var saved = await Service.CreateRestaurantOrderAsync(new RestaurantOrder
         {
             OrderType = RestaurantOrderType.Restaurant,
             TableNumber = "12",
@@ -71,16 +73,16 @@ public sealed class RestaurantTests
         });
 
         Assert.Matches(@"^O\d{8}-001$", saved.OrderNumber);
-        var listed = Assert.Single(await _service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, false));
+        var listed = Assert.Single(await Service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, false));
         Assert.Equal((saved.Id, "Tisch 12", RestaurantOrderStatus.New, 39.5m), (listed.Id, listed.Destination, listed.Status, listed.TotalAmount));
         Assert.Equal(["Schnitzel", "Extra Soße"], listed.Items.Select(item => item.Name));
-        Assert.Empty(await _service.GetRestaurantOrdersAsync(RestaurantOrderType.RoomService, true));
+        Assert.Empty(await Service.GetRestaurantOrdersAsync(RestaurantOrderType.RoomService, true));
     }
 
     [Fact]
     public async Task UnknownMenuItemIsRefused()
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.CreateRestaurantOrderAsync(new RestaurantOrder
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Service.CreateRestaurantOrderAsync(new RestaurantOrder
         {
             OrderType = RestaurantOrderType.Restaurant,
             TableNumber = "3",
@@ -91,7 +93,7 @@ public sealed class RestaurantTests
     [Fact]
     public async Task RoomChargeWithoutBookingIsRefused()
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.CreateRestaurantOrderAsync(new RestaurantOrder
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Service.CreateRestaurantOrderAsync(new RestaurantOrder
         {
             OrderType = RestaurantOrderType.Restaurant,
             SettlementType = RestaurantSettlementType.RoomCharge,
@@ -103,10 +105,10 @@ public sealed class RestaurantTests
     [Fact]
     public async Task RoomChargeRaisesTheBookingsBalanceUntilTheOrderIsCancelled()
     {
-        var booking = await CreateBookingAsync();
-        var balance = (await _service.GetBookingAsync(booking.Id))!.Balance;
+        var booking = await _database.BookAsync("101", DateTime.Today, 2, 90m);
+        var balance = (await Service.GetBookingAsync(booking.Id))!.Balance;
 
-        var order = await _service.CreateRestaurantOrderAsync(new RestaurantOrder
+        var order = await Service.CreateRestaurantOrderAsync(new RestaurantOrder
         {
             OrderType = RestaurantOrderType.RoomService,
             SettlementType = RestaurantSettlementType.RoomCharge,
@@ -115,37 +117,26 @@ public sealed class RestaurantTests
         });
 
         Assert.Equal(("Zimmer 101", "Erika Muster"), (order.Destination, order.GuestName));
-        Assert.Equal(balance + 30m, (await _service.GetBookingAsync(booking.Id))!.Balance);
+        Assert.Equal(balance + 30m, (await Service.GetBookingAsync(booking.Id))!.Balance);
 
-        await _service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Cancelled);
-        Assert.Equal(balance, (await _service.GetBookingAsync(booking.Id))!.Balance);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Delivered));
+        await Service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Cancelled);
+        Assert.Equal(balance, (await Service.GetBookingAsync(booking.Id))!.Balance);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Delivered));
     }
 
     [Fact]
     public async Task DeliveredOrderLeavesTheOpenList()
     {
-        var order = await _service.CreateRestaurantOrderAsync(new RestaurantOrder
+        var order = await Service.CreateRestaurantOrderAsync(new RestaurantOrder
         {
             OrderType = RestaurantOrderType.Restaurant,
             TableNumber = "7",
             Items = [new RestaurantOrderItem { Name = "Espresso", Quantity = 1, UnitPrice = 2.8m, TaxRate = 19m }]
         });
 
-        await _service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Delivered);
+        await Service.SetRestaurantOrderStatusAsync(order.Id, RestaurantOrderStatus.Delivered);
 
-        Assert.Empty(await _service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, false));
-        Assert.Equal(RestaurantOrderStatus.Delivered, Assert.Single(await _service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, true)).Status);
-    }
-
-    private async Task<Booking> CreateBookingAsync()
-    {
-        var room = new Room { RoomNumber = "101", BasePrice = 90m };
-        await _service.SaveRoomAsync(room);
-        var guest = new Guest { FirstName = "Erika", LastName = "Muster" };
-        await _service.SaveGuestAsync(guest);
-        var booking = new Booking { GuestId = guest.Id, RoomId = room.Id, CheckinDate = DateTime.Today, CheckoutDate = DateTime.Today.AddDays(2), NightlyPrice = 90m };
-        await _service.SaveBookingAsync(booking);
-        return booking;
+        Assert.Empty(await Service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, false));
+        Assert.Equal(RestaurantOrderStatus.Delivered, Assert.Single(await Service.GetRestaurantOrdersAsync(RestaurantOrderType.Restaurant, true)).Status);
     }
 }

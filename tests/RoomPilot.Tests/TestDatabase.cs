@@ -1,3 +1,4 @@
+using RoomPilot.Models;
 using RoomPilot.Services;
 
 namespace RoomPilot.Tests;
@@ -21,4 +22,18 @@ public sealed class TestDatabase
     public string Folder { get; }
 
     public HotelDataService Service { get; }
+
+    /// <summary>
+    /// A new room with a new guest booked for the nights given, the start of most money tests.
+    /// </summary>
+    public async Task<Booking> BookAsync(string roomNumber, DateTime checkin, int nights, decimal nightlyPrice)
+    {
+        var room = new Room { RoomNumber = roomNumber, BasePrice = nightlyPrice };
+        await Service.SaveRoomAsync(room);
+        var guest = new Guest { FirstName = "Erika", LastName = "Muster", Street = "Hauptstr. 1", PostalCode = "12345", City = "Berlin", Country = "Deutschland" };
+        await Service.SaveGuestAsync(guest);
+        var booking = new Booking { GuestId = guest.Id, RoomId = room.Id, CheckinDate = checkin, CheckoutDate = checkin.AddDays(nights), NightlyPrice = nightlyPrice };
+        await Service.SaveBookingAsync(booking);
+        return booking;
+    }
 }
