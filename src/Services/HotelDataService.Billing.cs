@@ -150,15 +150,15 @@ WHERE id = $id
             RoomRevenue = stays.Sum(b => NightsInRange(b) * b.NightlyPrice),
             // Like their nights, services of cancelled bookings are never charged.
             ServiceRevenue = await SumAsync("""
-SELECT COALESCE(SUM(quantity * unit_price), 0) FROM booking_services
+SELECT SUM(quantity * unit_price) FROM booking_services
 WHERE restaurant_order_id IS NULL AND created_at >= $from AND created_at < $end
   AND booking_id NOT IN (SELECT id FROM bookings WHERE status = $cancelled_booking)
 """),
             RestaurantRevenue = await SumAsync("""
-SELECT COALESCE(SUM(i.quantity * i.unit_price), 0) FROM restaurant_order_items i JOIN restaurant_orders o ON o.id = i.order_id
+SELECT SUM(i.quantity * i.unit_price) FROM restaurant_order_items i JOIN restaurant_orders o ON o.id = i.order_id
 WHERE o.status <> $cancelled AND o.created_at >= $from AND o.created_at < $end
 """),
-            PaymentsReceived = await SumAsync("SELECT COALESCE(SUM(amount), 0) FROM payments WHERE is_cancelled = 0 AND payment_date >= $from AND payment_date < $end"),
+            PaymentsReceived = await SumAsync("SELECT SUM(amount) FROM payments WHERE is_cancelled = 0 AND payment_date >= $from AND payment_date < $end"),
             OpenBalances = stays.Where(b => b.Balance > 0).Sum(b => b.Balance),
             NightsSold = nightsSold,
             OccupancyPercent = activeRooms == 0 || days <= 0 ? 0 : Math.Round(nightsSold * 100m / (activeRooms * days), 1),
