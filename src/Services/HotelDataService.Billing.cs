@@ -159,7 +159,7 @@ SELECT SUM(i.quantity * i.unit_price) FROM restaurant_order_items i JOIN restaur
 WHERE o.status <> $cancelled AND o.created_at >= $from AND o.created_at < $end
 """),
             PaymentsReceived = await SumAsync("SELECT SUM(amount) FROM payments WHERE is_cancelled = 0 AND payment_date >= $from AND payment_date < $end"),
-            OpenBalances = stays.Where(b => b.Balance > 0).Sum(b => b.Balance),
+            OpenBalances = SumOpenBalances(bookings),
             NightsSold = nightsSold,
             OccupancyPercent = activeRooms == 0 || days <= 0 ? 0 : Math.Round(nightsSold * 100m / (activeRooms * days), 1),
             BookingCount = stays.Count(ArrivesInRange),

@@ -160,9 +160,15 @@ WHERE is_active = 1 AND status IN ($clean, $dirty) AND id NOT IN (SELECT room_id
             OccupiedRooms = occupiedRooms,
             RoomsToClean = await GetScalarIntAsync(connection, "SELECT COUNT(*) FROM rooms WHERE is_active = 1 AND status IN ($dirty, $occupied_dirty)", values),
             OccupancyPercent = activeRooms == 0 ? 0 : Math.Round(occupiedRooms * 100m / activeRooms, 1),
-            OpenBalances = bookings.Where(b => b.Status != BookingStatus.Cancelled && b.Balance > 0).Sum(b => b.Balance)
+            OpenBalances = SumOpenBalances(bookings)
         };
     }
+
+    /// <summary>
+    /// What guests still owe: positive balances of bookings that are not cancelled.
+    /// </summary>
+    private static decimal SumOpenBalances(IEnumerable<Booking> bookings)
+        => bookings.Where(b => b.Status != BookingStatus.Cancelled && b.Balance > 0).Sum(b => b.Balance);
 
     private static PaymentStatus DerivePaymentStatus(BookingStatus status, decimal total, decimal paid)
     {
