@@ -15,7 +15,8 @@ public sealed partial class HotelDataService
 
     private static readonly (string Name, string[] Permissions)[] SystemRoles =
     [
-        ("Administrator", [PermissionCatalog.AllAccessKey]),
+        // Every area key rather than AllAccessKey, so the role editor shows and keeps them.
+        ("Administrator", [.. PermissionCatalog.AllPermissionKeys]),
         ("Rezeption", ["Dashboard", "Calendar", "Bookings", "Guests", "CheckInOut", "Services", "Payments", "Invoices"]),
         ("Housekeeping", ["Housekeeping"]),
         ("Kellner", ["RestaurantOrders", "RoomService"]),

@@ -1,5 +1,6 @@
 using RoomPilot.Models;
 using RoomPilot.Services;
+using RoomPilot.ViewModels;
 using Xunit;
 
 namespace RoomPilot.Tests;
@@ -50,6 +51,27 @@ public sealed class HotelSetupTests
         user.IsActive = false;
         await _data.SaveUserAsync(user, null);
         Assert.Null(await _data.AuthenticateAsync("anna", "geheim"));
+    }
+
+    [Fact]
+    public async Task UserWithoutARoleDoesNotCountAsOneWhoCanSignIn()
+    {
+        await _data.SaveUserAsync(new UserAccount { Username = "neu" }, "geheim");
+
+        Assert.False(await _data.HasActiveUserAsync());
+    }
+
+    [Fact]
+    public async Task AdministratorSavedThroughTheRoleEditorKeepsEveryArea()
+    {
+        var administrator = (await _data.GetRolesAsync()).Single(role => role.Name == "Administrator");
+        var editor = RoleEditorItem.FromDefinition(administrator, PermissionCatalog.Areas);
+        editor.Name = "Admin";
+        await _data.SaveRoleAsync(editor.ToDefinition());
+        await _data.SaveUserAsync(new UserAccount { Username = "chefin", RoleId = administrator.Id }, "geheim");
+
+        var signedIn = await _data.AuthenticateAsync("chefin", "geheim");
+        Assert.All(PermissionCatalog.AllPermissionKeys, key => Assert.True(signedIn!.HasPermission(key), key));
     }
 
     [Fact]

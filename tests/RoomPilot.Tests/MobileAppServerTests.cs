@@ -69,7 +69,9 @@ public sealed class MobileAppServerTests : IAsyncLifetime
     public async Task SignInNeedsAPairedDeviceAndTheRightPasswordAndSpellsAllOut()
     {
         var deviceToken = await PairAsync();
-        await CreateUserAsync("admin", "Administrator");
+        // Databases seeded before Administrator got every area key still hold "All".
+        await Service.SaveRoleAsync(new RoleDefinition { Name = "Alt-Admin", Permissions = [PermissionCatalog.AllAccessKey] });
+        await CreateUserAsync("admin", "Alt-Admin");
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync("POST", "/login", new { username = "admin", password = "falsch", deviceToken })).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync("POST", "/login", new { username = "admin", password = Password, deviceToken = "unbekannt" })).Status);
@@ -79,7 +81,7 @@ public sealed class MobileAppServerTests : IAsyncLifetime
         Assert.True(login.GetProperty("expiresAt").GetDateTimeOffset() > DateTimeOffset.Now.AddHours(23));
         var (_, me) = await SendAsync("GET", "/me", token: login.GetProperty("token").GetString());
         var user = me.GetProperty("user");
-        Assert.Equal(("admin", "Administrator"), (user.GetProperty("username").GetString(), user.GetProperty("roleName").GetString()));
+        Assert.Equal(("admin", "Alt-Admin"), (user.GetProperty("username").GetString(), user.GetProperty("roleName").GetString()));
         Assert.Equal(PermissionCatalog.AllPermissionKeys, user.GetProperty("permissions").EnumerateArray().Select(key => key.GetString()));
     }
 
