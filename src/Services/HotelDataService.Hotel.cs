@@ -165,10 +165,10 @@ WHERE is_active = 1 AND status IN ($clean, $dirty) AND id NOT IN (SELECT room_id
     }
 
     /// <summary>
-    /// What guests still owe: positive balances of bookings that are not cancelled.
+    /// What guests still owe: positive balances (a cancelled booking's is never positive).
     /// </summary>
     private static decimal SumOpenBalances(IEnumerable<Booking> bookings)
-        => bookings.Where(b => b.Status != BookingStatus.Cancelled && b.Balance > 0).Sum(b => b.Balance);
+        => bookings.Where(b => b.Balance > 0).Sum(b => b.Balance);
 
     private static PaymentStatus DerivePaymentStatus(BookingStatus status, decimal total, decimal paid)
     {
@@ -300,7 +300,8 @@ ORDER BY b.checkin_date DESC, b.id DESC
             UpdatedAt = ReadDate(reader, "updated_at") ?? default
         };
         booking.TotalAmount = booking.Nights * booking.NightlyPrice + ReadDecimal(reader, "services_amount");
-        booking.Balance = booking.TotalAmount - booking.PaidAmount;
+        // A cancelled booking owes nothing; what was paid on it is left to refund.
+        booking.Balance = (booking.Status == BookingStatus.Cancelled ? 0 : booking.TotalAmount) - booking.PaidAmount;
         booking.PaymentStatus = DerivePaymentStatus(booking.Status, booking.TotalAmount, booking.PaidAmount);
         return booking;
     }

@@ -128,9 +128,9 @@ public sealed class BillingTests
 
     // Open, PartiallyPaid and Paid are taken by the payment test above.
     [Theory]
-    [InlineData(250, false, PaymentStatus.Overpaid)]
-    [InlineData(50, true, PaymentStatus.RefundOpen)]
-    public async Task PaymentStatusFollowsThePaidAmount(int paid, bool cancelBooking, PaymentStatus expected)
+    [InlineData(250, false, -50, PaymentStatus.Overpaid)]
+    [InlineData(50, true, -50, PaymentStatus.RefundOpen)]
+    public async Task PaymentStatusFollowsThePaidAmount(int paid, bool cancelBooking, int balance, PaymentStatus expected)
     {
         var booking = await _database.BookAsync("101", DateTime.Today, 2, 100m);
         await Data.AddPaymentAsync(new Payment { BookingId = booking.Id, Amount = paid });
@@ -140,7 +140,7 @@ public sealed class BillingTests
             await Data.CancelBookingAsync(booking.Id);
         }
 
-        Assert.Equal(expected, (await BalanceAsync(booking.Id)).Status);
+        Assert.Equal((balance, expected), await BalanceAsync(booking.Id));
     }
 
     [Fact]

@@ -36,6 +36,7 @@ public sealed class BookingTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => _data.SaveBookingAsync(new Booking { RoomId = roomId, CheckinDate = Monday.AddDays(5), CheckoutDate = Monday.AddDays(6) }));
 
         await _data.CancelBookingAsync(first.Id);
+        Assert.Equal(0m, (await _data.GetBookingAsync(first.Id))!.Balance);
         var second = await BookAsync(roomId, Monday.AddDays(2), 2, 90m);
         Assert.Equal($"B{DateTime.Today.Year}-0002", second.BookingNumber);
         await _data.SaveBookingAsync((await _data.GetBookingAsync(first.Id))!);
