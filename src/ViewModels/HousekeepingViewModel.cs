@@ -105,8 +105,10 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
 
     public override async Task LoadAsync()
     {
-        // Ids are copied before reloading, then only those still visible after filtering are kept;
-        // marks on rooms now hidden by the filter are dropped here.
+        // Checkbox state is taken into the id set and the ids are copied before reloading, then only
+        // those still visible after filtering are kept; marks on rooms now hidden by the filter are
+        // dropped here.
+        RememberMarkedRooms();
         var selectedIds = _selectedRoomIds.ToArray();
         _allItems.Clear();
         _allItems.AddRange(SortByRoomNumber(await DataService.GetHousekeepingItemsAsync()));
@@ -242,8 +244,10 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
     private void RefreshVisibleMarkedState()
     {
         // Replaces the collection with its own items to force the view to redraw the IsMarked
-        // state.
+        // state; clearing it makes the grid write null into SelectedItem, so the room is put back.
+        var selectedItem = SelectedItem;
         Replace(Items, Items.ToList());
+        SelectedItem = selectedItem;
         CommandManager.InvalidateRequerySuggested();
     }
 

@@ -36,6 +36,7 @@ public sealed class ServicesViewModel : ModuleViewModelBase
 
     public override async Task LoadAsync()
     {
+        var selectedServiceId = SelectedService?.Id;
         Replace(Services, await DataService.GetServicesAsync());
         _allBookings.Clear();
         // Cancelled bookings are dropped once here. Searching filters only this cached list and
@@ -43,8 +44,8 @@ public sealed class ServicesViewModel : ModuleViewModelBase
         _allBookings.AddRange((await DataService.GetBookingsAsync()).Where(b => b.Status != BookingStatus.Cancelled));
         // The selection is restored by id, because the booking list was just rebuilt.
         ApplyBookingFilter(SelectedBooking?.Id);
-        // ??= keeps the current selection across reloads.
-        SelectedService ??= Services.FirstOrDefault();
+        // Clearing the grid wrote null into SelectedService, so the service is found again by id too.
+        SelectedService = Services.FirstOrDefault(service => service.Id == selectedServiceId) ?? Services.FirstOrDefault();
         SelectedBooking ??= Bookings.FirstOrDefault();
         // Awaited here so that LoadAsync finishes only after the services are listed; the setter's
         // own reload is not awaited.
