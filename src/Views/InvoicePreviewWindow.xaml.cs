@@ -75,7 +75,8 @@ public partial class InvoicePreviewWindow : Window
             }.Where(column => column.Show).ToList();
             var rows = d.InvoiceItems.Select(line => (columns.Select(column => column.Text(line)).ToArray(), false)).ToList();
             if (d.InvoiceItemsShowHeader) rows.Insert(0, (columns.Select(column => column.Header).ToArray(), true));
-            AddTable(rows, d.InvoiceItemsLeft, top, d.InvoiceCanvasWidth - 2 * d.InvoiceItemsLeft);
+            // As wide as the template editor shows the block: up to the 34-unit right margin.
+            AddTable(rows, d.InvoiceItemsLeft, top, Math.Max(0, d.InvoiceCanvasWidth - d.InvoiceItemsLeft - 34));
         }
         if (d.InvoiceShowTotals)
         {
@@ -85,10 +86,12 @@ public partial class InvoicePreviewWindow : Window
             if (d.InvoiceTotalsShowGross) rows.Add((["Gesamtbetrag", d.GrossText], true));
             AddTable(rows, d.InvoiceTotalsLeft, d.InvoiceTotalsTop, double.NaN);
         }
-        if (d.InvoiceShowCustom) AddText(InvoicePageCanvas, d.InvoiceCustomText, d.InvoiceCustomTextFontSize, d.InvoiceCustomTextBold, d.InvoiceCustomLeft, d.InvoiceCustomTop);
-        if (d.InvoiceShowCustom2) AddText(InvoicePageCanvas, d.InvoiceCustomText2, d.InvoiceCustomText2FontSize, d.InvoiceCustomText2Bold, d.InvoiceCustom2Left, d.InvoiceCustom2Top);
-        if (d.InvoiceShowCustom3) AddText(InvoicePageCanvas, d.InvoiceCustomText3, d.InvoiceCustomText3FontSize, d.InvoiceCustomText3Bold, d.InvoiceCustom3Left, d.InvoiceCustom3Top);
-        if (d.InvoiceShowFooter) AddText(InvoicePageCanvas, d.InvoiceFooterText, size * 0.85, false, d.InvoiceFooterLeft, d.InvoiceFooterTop);
+        // Free texts and footer get the editor's block width, so their wrapping takes effect.
+        var contentWidth = d.InvoiceCanvasWidth - 68;
+        if (d.InvoiceShowCustom) AddText(InvoicePageCanvas, d.InvoiceCustomText, d.InvoiceCustomTextFontSize, d.InvoiceCustomTextBold, d.InvoiceCustomLeft, d.InvoiceCustomTop).Width = contentWidth;
+        if (d.InvoiceShowCustom2) AddText(InvoicePageCanvas, d.InvoiceCustomText2, d.InvoiceCustomText2FontSize, d.InvoiceCustomText2Bold, d.InvoiceCustom2Left, d.InvoiceCustom2Top).Width = contentWidth;
+        if (d.InvoiceShowCustom3) AddText(InvoicePageCanvas, d.InvoiceCustomText3, d.InvoiceCustomText3FontSize, d.InvoiceCustomText3Bold, d.InvoiceCustom3Left, d.InvoiceCustom3Top).Width = contentWidth;
+        if (d.InvoiceShowFooter) AddText(InvoicePageCanvas, d.InvoiceFooterText, size * 0.85, false, d.InvoiceFooterLeft, d.InvoiceFooterTop).Width = contentWidth;
     }
 
     private static string Lines(params string?[] lines) => string.Join("\n", lines.Where(line => !string.IsNullOrWhiteSpace(line)));
