@@ -104,6 +104,16 @@ public static class InvoiceTemplateStore
         return (page.Item1, page.Item2, page.Item3);
     }
 
+    /// <summary>
+    /// The page width less the 34-unit margin the default layout keeps on each side.
+    /// </summary>
+    public static double GetContentWidth(double pageWidth) => pageWidth - 68;
+
+    /// <summary>
+    /// The room right of the items block up to the right margin, so the table never runs off the page.
+    /// </summary>
+    public static double GetItemsWidth(double pageWidth, double itemsLeft) => Math.Max(0, pageWidth - itemsLeft - 34);
+
     public static bool IsReceiptFormat(string format)
         => string.Equals(format, FormatA6, StringComparison.OrdinalIgnoreCase)
            || string.Equals(format, FormatA6Landscape, StringComparison.OrdinalIgnoreCase)

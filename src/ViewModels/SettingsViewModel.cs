@@ -116,14 +116,8 @@ public sealed class SettingsViewModel : ModuleViewModelBase
         }
     }
 
-    /// <summary>
-    /// The page width less the 34-unit margin the default layout keeps on each side.
-    /// </summary>
-    public double InvoicePreviewContentWidth => InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width - 68;
-    /// <summary>
-    /// The room right of the items block up to the right margin, so the table never runs off the page.
-    /// </summary>
-    public double InvoicePreviewEffectiveItemsWidth => Math.Max(0, InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width - InvoiceItemsLeft - 34);
+    public double InvoicePreviewContentWidth => InvoiceTemplateStore.GetContentWidth(InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width);
+    public double InvoicePreviewEffectiveItemsWidth => InvoiceTemplateStore.GetItemsWidth(InvoiceTemplateStore.GetPage(InvoiceTemplateFormat).Width, InvoiceItemsLeft);
 
     public string InvoiceLogoPath { get => Text("logo_path"); set => Put("logo_path", value); }
     public double InvoiceBaseFontSize { get => Number("base_font_size"); set => Put("base_font_size", value); }

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO;
 using RoomPilot.Models;
+using RoomPilot.Services;
 using System.Diagnostics;
 using System;
 using System.Windows.Media.Effects;
@@ -75,8 +76,8 @@ public partial class InvoicePreviewWindow : Window
             }.Where(column => column.Show).ToList();
             var rows = d.InvoiceItems.Select(line => (columns.Select(column => column.Text(line)).ToArray(), false)).ToList();
             if (d.InvoiceItemsShowHeader) rows.Insert(0, (columns.Select(column => column.Header).ToArray(), true));
-            // As wide as the template editor shows the block: up to the 34-unit right margin.
-            AddTable(rows, d.InvoiceItemsLeft, top, Math.Max(0, d.InvoiceCanvasWidth - d.InvoiceItemsLeft - 34));
+            // As wide as the template editor shows the block.
+            AddTable(rows, d.InvoiceItemsLeft, top, InvoiceTemplateStore.GetItemsWidth(d.InvoiceCanvasWidth, d.InvoiceItemsLeft));
         }
         if (d.InvoiceShowTotals)
         {
@@ -87,7 +88,7 @@ public partial class InvoicePreviewWindow : Window
             AddTable(rows, d.InvoiceTotalsLeft, d.InvoiceTotalsTop, double.NaN);
         }
         // Free texts and footer get the editor's block width, so their wrapping takes effect.
-        var contentWidth = d.InvoiceCanvasWidth - 68;
+        var contentWidth = InvoiceTemplateStore.GetContentWidth(d.InvoiceCanvasWidth);
         if (d.InvoiceShowCustom) AddText(InvoicePageCanvas, d.InvoiceCustomText, d.InvoiceCustomTextFontSize, d.InvoiceCustomTextBold, d.InvoiceCustomLeft, d.InvoiceCustomTop).Width = contentWidth;
         if (d.InvoiceShowCustom2) AddText(InvoicePageCanvas, d.InvoiceCustomText2, d.InvoiceCustomText2FontSize, d.InvoiceCustomText2Bold, d.InvoiceCustom2Left, d.InvoiceCustom2Top).Width = contentWidth;
         if (d.InvoiceShowCustom3) AddText(InvoicePageCanvas, d.InvoiceCustomText3, d.InvoiceCustomText3FontSize, d.InvoiceCustomText3Bold, d.InvoiceCustom3Left, d.InvoiceCustom3Top).Width = contentWidth;
