@@ -112,15 +112,7 @@ LIMIT 1
             return null;
         }
 
-        var user = new UserAccount
-        {
-            Id = ReadInt(reader, "id"),
-            Username = ReadText(reader, "username"),
-            DisplayName = ReadText(reader, "display_name"),
-            RoleId = ReadInt(reader, "role_id"),
-            RoleName = ReadText(reader, "role_name"),
-            IsActive = ReadBool(reader, "is_active")
-        };
+        var user = ReadUser(reader);
 
         // Permissions are loaded on the same open connection, before it is disposed.
         foreach (var permission in await LoadRolePermissionsAsync(connection, user.RoleId))
