@@ -79,7 +79,7 @@ public sealed partial class HotelDataService
             // Enum.Parse throws when the stored status text names no RoomStatus member; the method
             // does not turn that into false.
             RoomStatus status = Enum.Parse<RoomStatus>(ReadText(reader, "status"));
-            if (!active || status is RoomStatus.OutOfOrder or RoomStatus.Maintenance)
+            if (!active || status is RoomStatus.OutOfOrder or RoomStatus.OutOfService or RoomStatus.Maintenance)
             {
                 return false;
             }

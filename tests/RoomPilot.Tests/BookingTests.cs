@@ -99,7 +99,7 @@ public sealed class BookingTests
     }
 
     [Fact]
-    public async Task StaysOverlapHalfOpen()
+    public async Task StaysOverlapHalfOpenAndARoomOutOfServiceIsNotFree()
     {
         var roomId = await RoomAsync("101");
         var booking = await BookAsync(roomId, Monday, 2, 90m);
@@ -108,6 +108,9 @@ public sealed class BookingTests
         Assert.True(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(-2), Monday));
         Assert.False(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(1), Monday.AddDays(3)));
         Assert.True(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(1), Monday.AddDays(3), booking.Id));
+
+        await _data.SetRoomStatusAsync(roomId, RoomStatus.OutOfService, "", "Test");
+        Assert.False(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(2), Monday.AddDays(4)));
     }
 
     private async Task<int> RoomAsync(string number)
