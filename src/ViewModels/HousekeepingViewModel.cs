@@ -110,8 +110,10 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         // dropped here.
         RememberMarkedRooms();
         var selectedIds = _selectedRoomIds.ToArray();
+        // Cleared only once the rooms are here, so two overlapping reloads can't both add theirs.
+        var loadedItems = SortByRoomNumber(await DataService.GetHousekeepingItemsAsync());
         _allItems.Clear();
-        _allItems.AddRange(SortByRoomNumber(await DataService.GetHousekeepingItemsAsync()));
+        _allItems.AddRange(loadedItems);
         ApplyStatusFilter(SelectedItem?.RoomId);
 
         _selectedRoomIds.Clear();
@@ -293,8 +295,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         _isExternalRefreshRunning = true;
         try
         {
-            await LoadAsync();
-            StatusMessage = $"Housekeeping aktualisiert: {DateTime.Now:HH:mm}";
+            await RunAsync(LoadAsync, $"Housekeeping aktualisiert: {DateTime.Now:HH:mm}");
         }
         finally
         {
