@@ -41,13 +41,13 @@ public sealed class CheckInOutViewModel : ModuleViewModelBase
         {
             // The full-version check runs before the selection is used.
             await RequireFullVersionAsync("den Check-in", "Der Check-in wurde nicht durchgeführt.");
-            if (SelectedArrival != null) { await DataService.CheckInAsync(SelectedArrival.Id); await LoadAsync(); }
-        }, "Check-in durchgeführt."));
+            if (SelectedArrival != null) { await DataService.CheckInAsync(SelectedArrival.Id); await LoadAsync(); StatusMessage = "Check-in durchgeführt."; }
+        }));
         CheckOutCommand = new AsyncRelayCommand(async () => await RunAsync(async () =>
         {
             await RequireFullVersionAsync("den Check-out", "Der Check-out wurde nicht durchgeführt.");
-            if (SelectedInHouse != null) { await DataService.CheckOutAsync(SelectedInHouse.Id); await LoadAsync(); }
-        }, "Check-out durchgeführt. Zimmer ist Reinigung nötig."));
+            if (SelectedInHouse != null) { await DataService.CheckOutAsync(SelectedInHouse.Id); await LoadAsync(); StatusMessage = "Check-out durchgeführt. Zimmer ist Reinigung nötig."; }
+        }));
         RefreshCommand = new AsyncRelayCommand(LoadAsync);
     }
 

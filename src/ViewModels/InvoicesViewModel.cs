@@ -39,7 +39,7 @@ public sealed class InvoicesViewModel : ModuleViewModelBase
     {
         // Each write action goes through the full-version check first; the bound invoice is then
         // reloaded so the list reflects the stored state.
-        CreateInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { await RequireFullVersionAsync("das Erstellen von Rechnungen", "Die Rechnung wurde nicht erstellt."); if (SelectedBooking is not null) { await DataService.CreateInvoiceAsync(SelectedBooking.Id); await LoadAsync(); } }, "Rechnung erstellt."); });
+        CreateInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { await RequireFullVersionAsync("das Erstellen von Rechnungen", "Die Rechnung wurde nicht erstellt."); if (SelectedBooking is not null) { await DataService.CreateInvoiceAsync(SelectedBooking.Id); await LoadAsync(); StatusMessage = "Rechnung erstellt."; } }); });
         // The id is captured before reloading because LoadAsync replaces the Invoice instances,
         // and the selection is restored by id rather than by reference.
         SaveInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { await RequireFullVersionAsync("das Speichern von Rechnungen", "Die Rechnung wurde nicht gespeichert."); if (SelectedInvoice is not null) { var selectedInvoiceId = SelectedInvoice.Id; await DataService.SaveInvoiceAsync(SelectedInvoice); await LoadAsync(); SelectedInvoice = Invoices.FirstOrDefault(invoice => invoice.Id == selectedInvoiceId); StatusMessage = "Rechnung gespeichert."; } }); });

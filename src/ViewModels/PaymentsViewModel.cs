@@ -89,11 +89,11 @@ public sealed class PaymentsViewModel : ModuleViewModelBase
         set
         {
             // Changing the booking resets the editor before its payments arrive. The load is not
-            // awaited, so its result lands after the setter returns.
+            // awaited, so its result lands after the setter returns; a failure is shown.
             if (SetProperty(ref _selectedBooking, value))
             {
                 StartNewPayment();
-                _ = LoadPaymentsAsync();
+                _ = RunAsync(LoadPaymentsAsync);
             }
         }
     }
@@ -261,7 +261,8 @@ public sealed class PaymentsViewModel : ModuleViewModelBase
     /// Reloads only the selected booking's payments; with no booking selected it passes null, which
     /// is the same argument ReloadBookingsAsync uses to fetch payments for every booking.
     /// </summary>
-    private async Task LoadPaymentsAsync() => Replace(Payments, await DataService.GetPaymentsAsync(SelectedBooking?.Id));
+    // Payments that arrive after another booking was selected are dropped; that booking's own load fills the list.
+    private async Task LoadPaymentsAsync() { var booking = SelectedBooking; var payments = await DataService.GetPaymentsAsync(booking?.Id); if (booking == SelectedBooking) Replace(Payments, payments); }
 
     private void StartNewPayment()
     {

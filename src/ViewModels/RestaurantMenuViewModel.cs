@@ -49,7 +49,7 @@ public sealed class RestaurantMenuViewModel : ModuleViewModelBase
         RefreshCommand = new AsyncRelayCommand(LoadAsync);
         NewCategoryCommand = new RelayCommand(() => { SelectedCategory = new RestaurantMenuCategoryRecord(); CategoryName = string.Empty; });
         SaveCategoryCommand = new AsyncRelayCommand(async () => await RunAsync(SaveCategoryAsync, "Kategorie gespeichert."));
-        DeleteCategoryCommand = new AsyncRelayCommand(async () => await RunAsync(DeleteCategoryAsync, "Kategorie gelöscht."));
+        DeleteCategoryCommand = new AsyncRelayCommand(async () => await RunAsync(DeleteCategoryAsync));
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public sealed class RestaurantMenuViewModel : ModuleViewModelBase
             return;
         }
 
-        // Declining the prompt returns without error, so RunAsync still reports its success text.
+        // Declining the prompt returns without error and without a success text.
         if (MessageBox.Show($"Kategorie \"{SelectedCategory.Name}\" wirklich löschen? Betroffene Speisekarten-Einträge werden der ersten verbleibenden Kategorie zugeordnet.", "Kategorie löschen", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
@@ -180,5 +180,6 @@ public sealed class RestaurantMenuViewModel : ModuleViewModelBase
         SelectedCategory = null;
         CategoryName = string.Empty;
         await LoadAsync();
+        StatusMessage = "Kategorie gelöscht.";
     }
 }

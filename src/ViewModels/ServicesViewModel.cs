@@ -21,9 +21,10 @@ public sealed class ServicesViewModel : ModuleViewModelBase
 
     public ServiceItem? SelectedService { get => _selectedService; set => SetProperty(ref _selectedService, value); }
     /// <summary>
-    /// Changing the booking starts a reload of its services without awaiting it.
+    /// Changing the booking starts a reload of its services without awaiting it; RunAsync shows a
+    /// failure.
     /// </summary>
-    public Booking? SelectedBooking { get => _selectedBooking; set { if (SetProperty(ref _selectedBooking, value)) _ = LoadBookingServicesAsync(); } }
+    public Booking? SelectedBooking { get => _selectedBooking; set { if (SetProperty(ref _selectedBooking, value)) _ = RunAsync(LoadBookingServicesAsync); } }
     public string BookingSearchText { get => _bookingSearchText; set { if (SetProperty(ref _bookingSearchText, value)) ApplyBookingFilter(SelectedBooking?.Id); } }
     public decimal Quantity { get => _quantity; set => SetProperty(ref _quantity, value); }
 
@@ -70,5 +71,6 @@ public sealed class ServicesViewModel : ModuleViewModelBase
             ? Bookings.FirstOrDefault(booking => booking.Id == selectedBookingId.Value) ?? Bookings.FirstOrDefault()
             : Bookings.FirstOrDefault();
     }
-    private async Task LoadBookingServicesAsync() { if (SelectedBooking == null) { BookingServices.Clear(); return; } Replace(BookingServices, await DataService.GetBookingServicesAsync(SelectedBooking.Id)); }
+    // Services that arrive after another booking was selected are dropped; that booking's own load fills the list.
+    private async Task LoadBookingServicesAsync() { var booking = SelectedBooking; if (booking == null) { BookingServices.Clear(); return; } var services = await DataService.GetBookingServicesAsync(booking.Id); if (booking == SelectedBooking) Replace(BookingServices, services); }
 }

@@ -76,8 +76,8 @@ public sealed class BookingCalendarViewModel : ModuleViewModelBase
         OnPropertyChanged(nameof(ViewModeText));
         OnPropertyChanged(nameof(PeriodText));
         // Only week view depends on the visible day count; the load is not awaited because this
-        // runs from a resize handler.
-        if (ViewMode == CalendarViewMode.Week) _ = LoadAsync();
+        // runs from a resize handler, and RunAsync shows its failure.
+        if (ViewMode == CalendarViewMode.Week) _ = RunAsync(LoadAsync);
     }
 
     public override async Task LoadAsync()
@@ -87,7 +87,10 @@ public sealed class BookingCalendarViewModel : ModuleViewModelBase
         StartDate = AlignStartDate(StartDate);
         var periods = BuildPeriods();
         Replace(PeriodHeaders, periods);
-        Replace(Rows, await DataService.GetCalendarRoomsAsync(periods));
+        var rows = await DataService.GetCalendarRoomsAsync(periods);
+        // A load overtaken by a newer one keeps its rows, so the rows always fit the headers shown.
+        if (!PeriodHeaders.SequenceEqual(periods)) return;
+        Replace(Rows, rows);
         OnPropertyChanged(nameof(PeriodText));
     }
 
