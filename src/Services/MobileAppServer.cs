@@ -1020,6 +1020,8 @@ public sealed partial class MobileAppServer : IAsyncDisposable
                 return;
             }
 
+            // The form of the same order type keeps what was typed, as the cart does.
+            const typed = orderCartType === type ? readTypedInput(roomList) : { values: [], focusedId: "" };
             if (orderCartType !== type) {
                 orderCart = [];
                 orderCartType = type;
@@ -1028,6 +1030,7 @@ public sealed partial class MobileAppServer : IAsyncDisposable
             orderContext = result.data;
             renderOrderEntrySummary();
             renderOrderEntry();
+            restoreTypedInput(typed);
             syncMessage.textContent = "Bereit: " + new Date().toLocaleTimeString("de-DE", { hour: "2-digit", minute: "2-digit" });
         }
 
@@ -1068,8 +1071,10 @@ public sealed partial class MobileAppServer : IAsyncDisposable
                 bookings = bookingResult.data;
             }
 
+            const typed = readTypedInput(roomList);
             renderFrontDeskSummary();
             renderFrontDeskBookings();
+            restoreTypedInput(typed);
             syncMessage.textContent = "Aktualisiert: " + new Date().toLocaleTimeString("de-DE", { hour: "2-digit", minute: "2-digit" });
         }
 
@@ -2073,6 +2078,27 @@ public sealed partial class MobileAppServer : IAsyncDisposable
             authMessage.textContent = message;
             authMessage.classList.toggle("hidden", !message);
             authMessage.classList.toggle("error", error);
+        }
+
+        // A refresh redraws the forms: the values typed there before it, and the field being typed
+        // in, are put back by the fields' ids. A choice that the new list no longer offers is left.
+        function readTypedInput(container) {
+            return {
+                values: [...container.querySelectorAll("input[id], select[id], textarea[id]")]
+                    .filter(field => field.value !== field.defaultValue)
+                    .map(field => [field.id, field.value]),
+                focusedId: container.contains(document.activeElement) ? document.activeElement.id : ""
+            };
+        }
+
+        function restoreTypedInput(typed) {
+            typed.values.forEach(([id, value]) => {
+                const field = document.getElementById(id);
+                if (field && (field.tagName !== "SELECT" || [...field.options].some(option => option.value === value))) {
+                    field.value = value;
+                }
+            });
+            if (typed.focusedId) document.getElementById(typed.focusedId)?.focus();
         }
 
         function escapeHtml(value) {
