@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using PuppeteerSharp;
+using PuppeteerSharp.Input;
 using RoomPilot.Models;
 using RoomPilot.Services;
 using Xunit;
@@ -169,6 +171,44 @@ public sealed class MobileAppServerTests : IAsyncLifetime
         Assert.Empty(await Service.GetInvoicesAsync());
     }
 
+    [Fact]
+    public async Task DesktopFrontDeskKeepsATypedPaymentOverTheBackgroundRefresh()
+    {
+        await _database.BookAsync("201", DateTime.Today, 2, 90m);
+        await using var browser = await LaunchBrowserAsync();
+        var page = await OpenSignedInPageAsync(browser, "/", "Rezeption", "[id^=paymentReference-]");
+        var id = (await page.EvaluateExpressionAsync<string>("document.querySelector('[id^=paymentReference-]').id")).Split('-')[1];
+        await page.ClickAsync($"#paymentAmount-{id}", new ClickOptions { Count = 3 });
+        await page.Keyboard.TypeAsync("12,50");
+        await page.TypeAsync($"#paymentReference-{id}", "Beleg 7");
+
+        await page.EvaluateExpressionAsync("loadReception(true)");
+
+        Assert.Equal(["12,50", "Beleg 7", $"paymentReference-{id}"], await page.EvaluateExpressionAsync<string[]>(
+            $"[document.getElementById('paymentAmount-{id}').value, document.getElementById('paymentReference-{id}').value, document.activeElement.id]"));
+    }
+
+    [Fact]
+    public async Task PhoneKeepsTheWaitersOrderFormAndATypedPaymentOverTheBackgroundRefresh()
+    {
+        await _database.BookAsync("201", DateTime.Today, 2, 90m);
+        await using var browser = await LaunchBrowserAsync();
+        var waiter = await OpenSignedInPageAsync(browser, "/?device=mobile", "Kellner", "#orderTableNumber");
+        await waiter.TypeAsync("#orderTableNumber", "12");
+        await waiter.TypeAsync("#orderNotes", "eilig");
+        await waiter.TypeAsync("#manualItemName", "Extra Sauce");
+        var frontDesk = await OpenSignedInPageAsync(browser, "/?device=mobile", "Rezeption", "[id^=mobilePaymentAmount-]");
+        await frontDesk.ClickAsync("[id^=mobilePaymentAmount-]", new ClickOptions { Count = 3 });
+        await frontDesk.Keyboard.TypeAsync("20");
+
+        await waiter.EvaluateExpressionAsync("loadCurrentModule(true)");
+        await frontDesk.EvaluateExpressionAsync("loadCurrentModule(true)");
+
+        Assert.Equal(["12", "eilig", "Extra Sauce"], await waiter.EvaluateExpressionAsync<string[]>(
+            "['orderTableNumber', 'orderNotes', 'manualItemName'].map(id => document.getElementById(id).value)"));
+        Assert.Equal("20", await frontDesk.EvaluateExpressionAsync<string>("document.querySelector('[id^=mobilePaymentAmount-]').value"));
+    }
+
     private async Task<(HttpStatusCode Status, JsonElement Json)> SendAsync(string method, string path, object? body = null, string? token = null)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), "api/roompilot/v1" + path);
@@ -194,6 +234,32 @@ public sealed class MobileAppServerTests : IAsyncLifetime
     {
         var role = (await Service.GetRolesAsync()).Single(role => role.Name == roleName);
         await Service.SaveUserAsync(new UserAccount { Username = username, DisplayName = username, RoleId = role.Id }, Password);
+    }
+
+    /// <summary>
+    /// Debian's Chromium (.ci/run installs it), headless; the pages are driven as a user drives
+    /// them, and their background refresh is called as their timer calls it.
+    /// </summary>
+    private static Task<IBrowser> LaunchBrowserAsync()
+        => Puppeteer.LaunchAsync(new LaunchOptions { ExecutablePath = "/usr/bin/chromium", Args = ["--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync"] });
+
+    /// <summary>
+    /// Pairs and signs in on the page, each in its own browser context, as a new user of the role.
+    /// </summary>
+    private async Task<IPage> OpenSignedInPageAsync(IBrowser browser, string path, string roleName, string readySelector)
+    {
+        var username = "user" + Guid.NewGuid().ToString("N")[..8];
+        await CreateUserAsync(username, roleName);
+        var page = await (await browser.CreateBrowserContextAsync()).NewPageAsync();
+        await page.GoToAsync(_client.BaseAddress + path.TrimStart('/'));
+        await page.TypeAsync("#pairCode", await _server.GetPairingCodeAsync());
+        await page.ClickAsync("#pairButton");
+        await page.WaitForSelectorAsync("#pairPanel.hidden");
+        await page.TypeAsync("#username", username);
+        await page.TypeAsync("#password", Password);
+        await page.ClickAsync("#loginButton");
+        await page.WaitForSelectorAsync(readySelector);
+        return page;
     }
 
     private async Task<string> SignInAsync(string roleName)
