@@ -88,7 +88,7 @@ public sealed class RoomsViewModel : ModuleViewModelBase, IBeforeNavigationViewM
             SelectedRoom = Rooms.FirstOrDefault(r => r.Id == savedRoomId) ?? Rooms.FirstOrDefault();
             StatusMessage = "Zimmer gespeichert.";
         }));
-        DeactivateCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedRoom != null) { SelectedRoom.IsActive = false; await DataService.SaveRoomAsync(SelectedRoom); await ReloadRoomsAsync(); } }, "Zimmer deaktiviert."));
+        DeactivateCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedRoom != null) { SelectedRoom.IsActive = false; await DataService.SaveRoomAsync(SelectedRoom); await ReloadRoomsAsync(); StatusMessage = "Zimmer deaktiviert."; } }));
         ChooseRoomImageCommand = new AsyncRelayCommand(async () => await RunAsync(() =>
         {
             // Creates a draft when nothing is selected so the copied image has a room to attach

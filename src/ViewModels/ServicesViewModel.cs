@@ -31,8 +31,8 @@ public sealed class ServicesViewModel : ModuleViewModelBase
     public ServicesViewModel(HotelDataService dataService) : base(dataService)
     {
         NewCommand = new RelayCommand(() => SelectedService = new ServiceItem { TaxRate = 19, IsActive = true });
-        SaveCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedService != null) { await DataService.SaveServiceAsync(SelectedService); await LoadAsync(); } }, "Leistung gespeichert."));
-        AddToBookingCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedBooking != null && SelectedService != null) { await DataService.AddBookingServiceAsync(SelectedBooking.Id, SelectedService, Quantity); await LoadBookingServicesAsync(); } }, "Leistung zur Buchung hinzugefügt."));
+        SaveCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedService != null) { await DataService.SaveServiceAsync(SelectedService); await LoadAsync(); StatusMessage = "Leistung gespeichert."; } }));
+        AddToBookingCommand = new AsyncRelayCommand(async () => await RunAsync(async () => { if (SelectedBooking != null && SelectedService != null) { await DataService.AddBookingServiceAsync(SelectedBooking.Id, SelectedService, Quantity); await LoadBookingServicesAsync(); StatusMessage = "Leistung zur Buchung hinzugefügt."; } }));
     }
 
     public override async Task LoadAsync()

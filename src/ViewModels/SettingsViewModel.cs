@@ -49,18 +49,18 @@ public sealed class SettingsViewModel : ModuleViewModelBase
             Roles.Add(RoleEditorItem.CreateDraft("Neue Rolle", PermissionCatalog.Areas));
             SelectedRole = Roles[^1];
         });
-        SaveRoleCommand = new AsyncRelayCommand(() => RunAsync(SaveRoleAsync, "Rolle gespeichert."));
-        DeleteRoleCommand = new AsyncRelayCommand(() => RunAsync(DeleteRoleAsync, "Rolle gelöscht."));
+        SaveRoleCommand = new AsyncRelayCommand(() => RunAsync(SaveRoleAsync));
+        DeleteRoleCommand = new AsyncRelayCommand(() => RunAsync(DeleteRoleAsync));
         NewUserCommand = new RelayCommand(() =>
         {
             Users.Add(new UserEditorItem());
             SelectedUser = Users[^1];
         });
-        SaveUserCommand = new AsyncRelayCommand(() => RunAsync(SaveUserAsync, "Benutzer gespeichert."));
+        SaveUserCommand = new AsyncRelayCommand(() => RunAsync(SaveUserAsync));
         ActivateLicenseCommand = new AsyncRelayCommand(() => RunAsync(ActivateLicenseAsync, "Lizenz aktiviert."));
         CreateBackupCommand = new AsyncRelayCommand(() => RunAsync(async () => BackupPath = await DataService.CreateBackupAsync(), "Backup erstellt."));
         AddTemplateCommand = new RelayCommand(AddTemplate);
-        SaveTemplateCommand = new AsyncRelayCommand(() => RunAsync(SaveTemplateAsync, "Rechnungsvorlage gespeichert."));
+        SaveTemplateCommand = new AsyncRelayCommand(() => RunAsync(SaveTemplateAsync));
     }
 
     public string HotelName { get => Setting("hotel_name"); set => SetSetting("hotel_name", value); }
@@ -231,6 +231,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
         RoleDefinition role = SelectedRole.ToDefinition();
         await DataService.SaveRoleAsync(role);
         await LoadRolesAsync(role.Id);
+        StatusMessage = "Rolle gespeichert.";
     }
 
     private async Task DeleteRoleAsync()
@@ -240,6 +241,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
         // A draft was never stored; the service ignores its id 0 and the reload drops it.
         await DataService.DeleteSystemRoleAsync(SelectedRole.Id);
         await LoadRolesAsync(null);
+        StatusMessage = "Rolle gelöscht.";
     }
 
     private async Task SaveUserAsync()
@@ -251,6 +253,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
         await DataService.SaveUserAsync(account, NewPassword);
         NewPassword = string.Empty;
         await LoadUsersAsync(account.Id);
+        StatusMessage = "Benutzer gespeichert.";
     }
 
     private async Task ActivateLicenseAsync()
@@ -305,6 +308,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
 
         await SaveAsync(InvoiceTemplateStore.TemplateNamesKey, InvoiceTemplateStore.SerializeTemplateNames(TemplateNames));
         await SaveAsync(InvoiceTemplateStore.EditorTemplateKey, SelectedTemplateName);
+        StatusMessage = "Rechnungsvorlage gespeichert.";
     }
 
     /// <summary>
