@@ -11,9 +11,35 @@ namespace RoomPilot.Services;
 
 public sealed partial class MobileAppServer : IAsyncDisposable
 {
+    /// <summary>
+    /// Both pages keep what was typed over their background refresh with this one script.
+    /// </summary>
+    private const string TypedInputScript = """
+        // A refresh redraws the forms: the values typed there before it, and the field being typed
+        // in, are put back by the fields' ids. A choice that the new list no longer offers is left.
+        function readTypedInput(container) {
+            return {
+                values: [...container.querySelectorAll("input[id], select[id], textarea[id]")]
+                    .filter(field => field.value !== field.defaultValue)
+                    .map(field => [field.id, field.value]),
+                focusedId: container.contains(document.activeElement) ? document.activeElement.id : ""
+            };
+        }
+
+        function restoreTypedInput(typed) {
+            typed.values.forEach(([id, value]) => {
+                const field = document.getElementById(id);
+                if (field && (field.tagName !== "SELECT" || [...field.options].some(option => option.value === value))) {
+                    field.value = value;
+                }
+            });
+            if (typed.focusedId) document.getElementById(typed.focusedId)?.focus();
+        }
+""";
+
     private static string BuildConnectionPage(MobileHttpRequest request)
     {
-        return """
+        return $$"""
 <!doctype html>
 <html lang="de">
 <head>
@@ -2080,26 +2106,7 @@ public sealed partial class MobileAppServer : IAsyncDisposable
             authMessage.classList.toggle("error", error);
         }
 
-        // A refresh redraws the forms: the values typed there before it, and the field being typed
-        // in, are put back by the fields' ids. A choice that the new list no longer offers is left.
-        function readTypedInput(container) {
-            return {
-                values: [...container.querySelectorAll("input[id], select[id], textarea[id]")]
-                    .filter(field => field.value !== field.defaultValue)
-                    .map(field => [field.id, field.value]),
-                focusedId: container.contains(document.activeElement) ? document.activeElement.id : ""
-            };
-        }
-
-        function restoreTypedInput(typed) {
-            typed.values.forEach(([id, value]) => {
-                const field = document.getElementById(id);
-                if (field && (field.tagName !== "SELECT" || [...field.options].some(option => option.value === value))) {
-                    field.value = value;
-                }
-            });
-            if (typed.focusedId) document.getElementById(typed.focusedId)?.focus();
-        }
+{{TypedInputScript}}
 
         function escapeHtml(value) {
             return String(value ?? "")
