@@ -50,7 +50,7 @@ WHERE id = $id
         }
 
         // A cancelled booking occupies nothing, so its notes can be edited after the room was let again.
-        if (booking.Status != BookingStatus.Cancelled && !await CanRoomWorkBetweenAsync(booking.RoomId, booking.CheckinDate, booking.CheckoutDate, booking.Id))
+        if (booking.Status != BookingStatus.Cancelled && !await IsRoomAvailableAsync(booking.RoomId, booking.CheckinDate, booking.CheckoutDate, booking.Id))
         {
             throw new InvalidOperationException("Das Zimmer ist im gewählten Zeitraum nicht verfügbar.");
         }

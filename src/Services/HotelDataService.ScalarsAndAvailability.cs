@@ -52,7 +52,7 @@ public sealed partial class HotelDataService
         return result?.ToString();
     }
 
-    public async Task<bool> CanRoomWorkBetweenAsync(int roomId, DateTime checkinDate, DateTime checkoutDate, int? ignoreBookingId = null)
+    public async Task<bool> IsRoomAvailableAsync(int roomId, DateTime checkinDate, DateTime checkoutDate, int? ignoreBookingId = null)
     {
         // A stay needs at least one night, judged by date only. Check-in 10th and check-out 10th
         // gives false before any query runs.

@@ -104,13 +104,13 @@ public sealed class BookingTests
         var roomId = await RoomAsync("101");
         var booking = await BookAsync(roomId, Monday, 2, 90m);
 
-        Assert.True(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(2), Monday.AddDays(4)));
-        Assert.True(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(-2), Monday));
-        Assert.False(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(1), Monday.AddDays(3)));
-        Assert.True(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(1), Monday.AddDays(3), booking.Id));
+        Assert.True(await _data.IsRoomAvailableAsync(roomId, Monday.AddDays(2), Monday.AddDays(4)));
+        Assert.True(await _data.IsRoomAvailableAsync(roomId, Monday.AddDays(-2), Monday));
+        Assert.False(await _data.IsRoomAvailableAsync(roomId, Monday.AddDays(1), Monday.AddDays(3)));
+        Assert.True(await _data.IsRoomAvailableAsync(roomId, Monday.AddDays(1), Monday.AddDays(3), booking.Id));
 
         await _data.SetRoomStatusAsync(roomId, RoomStatus.OutOfService, "", "Test");
-        Assert.False(await _data.CanRoomWorkBetweenAsync(roomId, Monday.AddDays(2), Monday.AddDays(4)));
+        Assert.False(await _data.IsRoomAvailableAsync(roomId, Monday.AddDays(2), Monday.AddDays(4)));
     }
 
     private async Task<int> RoomAsync(string number)
