@@ -6,7 +6,7 @@ namespace RoomPilot.Services;
 
 public sealed partial class HotelDataService
 {
-    public async Task DeleteSystemRoleAsync(int roleId)
+    public async Task DeleteRoleAsync(int roleId)
     {
         await using var connection = await OpenConnectionAsync();
         await using var checkCommand = connection.CreateCommand();

@@ -239,7 +239,7 @@ public sealed class SettingsViewModel : ModuleViewModelBase
         if (SelectedRole is null)
             return;
         // A draft was never stored; the service ignores its id 0 and the reload drops it.
-        await DataService.DeleteSystemRoleAsync(SelectedRole.Id);
+        await DataService.DeleteRoleAsync(SelectedRole.Id);
         await LoadRolesAsync(null);
         StatusMessage = "Rolle gelöscht.";
     }

@@ -83,8 +83,8 @@ public sealed class HotelSetupTests
         var roles = await _data.GetRolesAsync();
 
         Assert.Equal(["CheckInOut", "Dashboard"], roles.Single(r => r.Id == role.Id).Permissions);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _data.DeleteSystemRoleAsync(role.Id));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _data.DeleteSystemRoleAsync(roles.First(r => r.IsSystem).Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _data.DeleteRoleAsync(role.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _data.DeleteRoleAsync(roles.First(r => r.IsSystem).Id));
     }
 
     [Fact]
