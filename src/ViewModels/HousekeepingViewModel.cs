@@ -22,7 +22,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
     /// Marked room ids, kept apart from the visible items so marks on rooms hidden by the current
     /// filter are not lost.
     /// </summary>
-    private readonly HashSet<int> _selectedRoomIds = new();
+    private readonly HashSet<int> _markedRoomIds = new();
     private string _selectedStatusFilter = "Alle";
     private HousekeepingItem? _selectedItem;
     private HousekeepingStatusOption? _selectedTargetStatus;
@@ -109,17 +109,17 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         // those still visible after filtering are kept; marks on rooms now hidden by the filter are
         // dropped here.
         RememberMarkedRooms();
-        var selectedIds = _selectedRoomIds.ToArray();
+        var markedIds = _markedRoomIds.ToArray();
         // Cleared only once the rooms are here, so two overlapping reloads can't both add theirs.
         var loadedItems = SortByRoomNumber(await DataService.GetHousekeepingItemsAsync());
         _allItems.Clear();
         _allItems.AddRange(loadedItems);
         ApplyStatusFilter(SelectedItem?.RoomId);
 
-        _selectedRoomIds.Clear();
-        foreach (var id in selectedIds.Where(id => Items.Any(item => item.RoomId == id)))
+        _markedRoomIds.Clear();
+        foreach (var id in markedIds.Where(id => Items.Any(item => item.RoomId == id)))
         {
-            _selectedRoomIds.Add(id);
+            _markedRoomIds.Add(id);
         }
         RestoreMarkedRooms();
     }
@@ -162,9 +162,9 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
     {
         // Syncs checkbox state first; otherwise a mark set just before clicking would be missed.
         RememberMarkedRooms();
-        if (_selectedRoomIds.Count > 0)
+        if (_markedRoomIds.Count > 0)
         {
-            return _selectedRoomIds.ToList();
+            return _markedRoomIds.ToList();
         }
 
         return SelectedItem is null
@@ -181,7 +181,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         var filtered = SortByRoomNumber(_allItems.Where(item => StatusFilterMatches(item))).ToList();
         foreach (var item in filtered)
         {
-            item.IsMarked = _selectedRoomIds.Contains(item.RoomId);
+            item.IsMarked = _markedRoomIds.Contains(item.RoomId);
         }
 
         Replace(Items, filtered);
@@ -197,7 +197,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         foreach (var item in Items)
         {
             item.IsMarked = true;
-            _selectedRoomIds.Add(item.RoomId);
+            _markedRoomIds.Add(item.RoomId);
         }
 
         RefreshVisibleMarkedState();
@@ -212,7 +212,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
             item.IsMarked = false;
         }
 
-        _selectedRoomIds.Clear();
+        _markedRoomIds.Clear();
         RefreshVisibleMarkedState();
         ErrorMessage = null;
         StatusMessage = "Markierung aufgehoben.";
@@ -224,11 +224,11 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
         {
             if (item.IsMarked)
             {
-                _selectedRoomIds.Add(item.RoomId);
+                _markedRoomIds.Add(item.RoomId);
             }
             else
             {
-                _selectedRoomIds.Remove(item.RoomId);
+                _markedRoomIds.Remove(item.RoomId);
             }
         }
     }
@@ -237,7 +237,7 @@ public sealed class HousekeepingViewModel : ModuleViewModelBase, IBeforeNavigati
     {
         foreach (var item in Items)
         {
-            item.IsMarked = _selectedRoomIds.Contains(item.RoomId);
+            item.IsMarked = _markedRoomIds.Contains(item.RoomId);
         }
 
         RefreshVisibleMarkedState();

@@ -72,17 +72,17 @@ public sealed class SetupViewModel : ModuleViewModelBase
     /// </summary>
     public override async Task LoadAsync()
     {
-        Dictionary<string, string> s = await DataService.GetSettingsAsync();
-        HotelName = Get(s, "hotel_name");
-        HotelAddress = Get(s, "hotel_address");
-        HotelPhone = Get(s, "hotel_phone");
-        HotelEmail = Get(s, "hotel_email");
-        TaxNumber = Get(s, "tax_number");
-        VatId = Get(s, "vat_id");
-        RoomTaxRate = Get(s, "room_tax_rate", "7");
-        ServiceTaxRate = Get(s, "service_tax_rate", "19");
-        BookingPrefix = Get(s, "booking_prefix", "B");
-        InvoicePrefix = Get(s, "invoice_prefix", "R");
+        Dictionary<string, string> settings = await DataService.GetSettingsAsync();
+        HotelName = Get(settings, "hotel_name");
+        HotelAddress = Get(settings, "hotel_address");
+        HotelPhone = Get(settings, "hotel_phone");
+        HotelEmail = Get(settings, "hotel_email");
+        TaxNumber = Get(settings, "tax_number");
+        VatId = Get(settings, "vat_id");
+        RoomTaxRate = Get(settings, "room_tax_rate", "7");
+        ServiceTaxRate = Get(settings, "service_tax_rate", "19");
+        BookingPrefix = Get(settings, "booking_prefix", "B");
+        InvoicePrefix = Get(settings, "invoice_prefix", "R");
     }
 
     private async Task CompleteSetupAsync()
