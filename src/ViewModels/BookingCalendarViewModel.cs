@@ -15,7 +15,7 @@ public sealed class BookingCalendarViewModel : ModuleViewModelBase
     private static readonly System.Globalization.CultureInfo GermanCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
     private CalendarViewMode _viewMode;
     private DateTime _startDate = DateTime.Today;
-    private int _visibleWeekDays = 7;
+    private int _visibleWeekDays = MinWeekDays;
     private string? _selectedCellText;
 
     public BookingCalendarViewModel(HotelDataService dataService) : base(dataService)

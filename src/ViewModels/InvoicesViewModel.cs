@@ -23,7 +23,7 @@ public sealed class InvoicesViewModel : ModuleViewModelBase
     private string _invoiceSortField = "Datum";
     private string _invoiceSortDirection = "Absteigend";
     private string _invoiceStatusFilter = "Alles";
-    private string _selectedInvoiceTemplateName = "Standard A4";
+    private string _selectedInvoiceTemplateName = InvoiceTemplateStore.DefaultTemplateName;
     private int _invoicePageSize = 100;
 
     public ObservableCollection<Invoice> Invoices { get; } = [];
@@ -49,7 +49,7 @@ public sealed class InvoicesViewModel : ModuleViewModelBase
         CancelInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { await RequireFullVersionAsync("das Stornieren von Rechnungen", "Die Rechnung wurde nicht storniert."); if (SelectedInvoice?.Id > 0 && MessageBox.Show("Diese Rechnung wirklich stornieren?", "Rechnung stornieren", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) { var selectedInvoiceId = SelectedInvoice.Id; await DataService.CancelInvoiceAsync(SelectedInvoice.Id); await LoadAsync(); SelectedInvoice = Invoices.FirstOrDefault(invoice => invoice.Id == selectedInvoiceId); StatusMessage = "Rechnung storniert."; } }); });
         // Export stores the chosen template first, then writes the HTML file and builds a preview
         // from that same path.
-        ExportInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { if (SelectedInvoice is null) throw new InvalidOperationException("Bitte zuerst eine Rechnung auswählen."); await DataService.SaveSettingAsync("invoice_export_template", SelectedInvoiceTemplateName); var path = await DataService.ExportInvoiceHtmlAsync(SelectedInvoice.Id, SelectedInvoiceTemplateName); var preview = await DataService.BuildInvoicePreviewDocumentAsync(SelectedInvoice.Id, SelectedInvoiceTemplateName, path); StatusMessage = $"Rechnung erstellt: {path}"; OpenInvoicePreview(preview, "Rechnungsvorschau"); }); });
+        ExportInvoiceCommand = new AsyncRelayCommand(async () => { await RunAsync(async () => { if (SelectedInvoice is null) throw new InvalidOperationException("Bitte zuerst eine Rechnung auswählen."); await DataService.SaveSettingAsync(InvoiceTemplateStore.ExportTemplateKey, SelectedInvoiceTemplateName); var path = await DataService.ExportInvoiceHtmlAsync(SelectedInvoice.Id, SelectedInvoiceTemplateName); var preview = await DataService.BuildInvoicePreviewDocumentAsync(SelectedInvoice.Id, SelectedInvoiceTemplateName, path); StatusMessage = $"Rechnung erstellt: {path}"; OpenInvoicePreview(preview, "Rechnungsvorschau"); }); });
         PreviousInvoicePageCommand = new RelayCommand(() => { if (_invoicePageIndex <= 0) return; _invoicePageIndex--; ApplyInvoiceFilters(SelectedInvoice?.Id); });
         NextInvoicePageCommand = new RelayCommand(() => { if (_invoicePageIndex >= InvoiceTotalPages - 1) return; _invoicePageIndex++; ApplyInvoiceFilters(SelectedInvoice?.Id); });
     }
@@ -76,7 +76,7 @@ public sealed class InvoicesViewModel : ModuleViewModelBase
         {
             // The setting is saved without waiting for the result, so errors from this save never
             // reach RunAsync.
-            if (SetProperty(ref _selectedInvoiceTemplateName, value)) _ = DataService.SaveSettingAsync("invoice_export_template", value);
+            if (SetProperty(ref _selectedInvoiceTemplateName, value)) _ = DataService.SaveSettingAsync(InvoiceTemplateStore.ExportTemplateKey, value);
         }
     }
 
@@ -238,7 +238,7 @@ public sealed class InvoicesViewModel : ModuleViewModelBase
         var settings = await DataService.GetSettingsAsync();
         Replace(InvoiceTemplateNames, InvoiceTemplateStore.GetTemplateNames(settings));
         // Setting this also writes the setting back through the property setter.
-        SelectedInvoiceTemplateName = InvoiceTemplateStore.GetSelectedTemplateName(settings, "invoice_export_template");
+        SelectedInvoiceTemplateName = InvoiceTemplateStore.GetSelectedTemplateName(settings, InvoiceTemplateStore.ExportTemplateKey);
         var bookings = (await DataService.GetBookingsAsync()).Where(b => b.Status != BookingStatus.Cancelled).ToList();
         Replace(Bookings, bookings);
 

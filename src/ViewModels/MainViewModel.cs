@@ -120,8 +120,7 @@ public sealed class MainViewModel : ObservableObject
         // command are already correct when the page appears.
         await RefreshLicenseStateAsync();
         // Falls back to "Dashboard" when no page item survived the rights filter.
-        var firstKey = GetFirstNavigableKey();
-        await NavigateAsync(firstKey);
+        await NavigateAsync(GetFirstNavigableKey());
     }
 
     public async Task RefreshLicenseStateAsync()
@@ -412,7 +411,7 @@ public sealed class MainViewModel : ObservableObject
             DisplayName = "Demo",
             RoleName = "Demo-Version",
             IsActive = true,
-            Permissions = { "All" }
+            Permissions = { PermissionCatalog.AllAccessKey }
         };
     }
 

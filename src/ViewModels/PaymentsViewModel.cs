@@ -229,8 +229,7 @@ public sealed class PaymentsViewModel : ModuleViewModelBase
 
         // Bookings are reloaded first so balances reflect the change, then the payment list, and
         // the editor is reset last so its prefilled amount uses the new balance.
-        var bookingId = SelectedBooking.Id;
-        await ReloadBookingsAsync(bookingId);
+        await ReloadBookingsAsync(SelectedBooking.Id);
         await LoadPaymentsAsync();
         StartNewPayment();
     }
