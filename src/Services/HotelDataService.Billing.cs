@@ -37,7 +37,7 @@ public sealed partial class HotelDataService
     public async Task AddPaymentAsync(Payment payment)
     {
         await using var connection = await OpenConnectionAsync();
-        payment.Id = await InsertAsync(connection, """
+        payment.Id = await ExecuteAsync(connection, """
 INSERT INTO payments(booking_id, amount, payment_method, payment_date, reference, notes, created_at)
 VALUES($booking_id, $amount, $method, $date, $reference, $notes, $now)
 """, PaymentValues(payment));
@@ -46,7 +46,7 @@ VALUES($booking_id, $amount, $method, $date, $reference, $notes, $now)
     public async Task UpdatePaymentAsync(Payment payment)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE payments SET amount = $amount, payment_method = $method, payment_date = $date, reference = $reference, notes = $notes
 WHERE id = $id
 """, PaymentValues(payment));
@@ -58,7 +58,7 @@ WHERE id = $id
     public async Task CancelPaymentAsync(int paymentId)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, "UPDATE payments SET is_cancelled = 1 WHERE id = $id", ("$id", paymentId));
+        await ExecuteAsync(connection, "UPDATE payments SET is_cancelled = 1 WHERE id = $id", ("$id", paymentId));
     }
 
     public Task<List<Invoice>> GetInvoicesAsync() => QueryInvoicesAsync(null);
@@ -71,7 +71,7 @@ WHERE id = $id
         int invoiceId;
         await using (var connection = await OpenConnectionAsync())
         {
-            invoiceId = await InsertAsync(connection, """
+            invoiceId = await ExecuteAsync(connection, """
 INSERT INTO invoices(invoice_number, booking_id, invoice_date, guest_name, guest_address, status, created_at, updated_at)
 VALUES($number, $booking_id, $date, $guest_name, $guest_address, $status, $now, $now)
 """, ("$number", await NextNumberAsync(connection, "invoices", "invoice_number", prefix)), ("$booking_id", bookingId),
@@ -87,7 +87,7 @@ VALUES($number, $booking_id, $date, $guest_name, $guest_address, $status, $now, 
     public async Task SaveInvoiceAsync(Invoice invoice)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE invoices SET invoice_date = $date, guest_name = $guest_name, guest_address = $guest_address, status = $status, notes = $notes, updated_at = $now
 WHERE id = $id
 """, ("$id", invoice.Id), ("$date", DateText(invoice.InvoiceDate)), ("$guest_name", invoice.GuestName), ("$guest_address", invoice.GuestAddress),
@@ -104,7 +104,7 @@ WHERE id = $id
     public async Task CancelInvoiceAsync(int invoiceId)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, "UPDATE invoices SET status = $status, updated_at = $now WHERE id = $id",
+        await ExecuteAsync(connection, "UPDATE invoices SET status = $status, updated_at = $now WHERE id = $id",
             ("$id", invoiceId), ("$status", InvoiceStatus.Cancelled), ("$now", InstantText(DateTime.Now)));
     }
 
@@ -257,13 +257,13 @@ WHERE o.status <> $cancelled AND o.created_at >= $from AND o.created_at < $end
 
         await using var connection = await OpenConnectionAsync();
         await using var transaction = connection.BeginTransaction();
-        await InsertAsync(connection, "DELETE FROM invoice_items WHERE invoice_id = $id", ("$id", invoiceId));
+        await ExecuteAsync(connection, "DELETE FROM invoice_items WHERE invoice_id = $id", ("$id", invoiceId));
         decimal net = 0, tax = 0, gross = 0;
         foreach (var (description, quantity, unitPrice, taxRate) in lines)
         {
             var lineGross = Math.Round(quantity * unitPrice, 2);
             var lineNet = Math.Round(lineGross / (1 + taxRate / 100), 2);
-            await InsertAsync(connection, """
+            await ExecuteAsync(connection, """
 INSERT INTO invoice_items(invoice_id, description, quantity, unit_price, tax_rate, net_amount, tax_amount, gross_amount)
 VALUES($id, $description, $quantity, $unit_price, $tax_rate, $net, $tax, $gross)
 """, ("$id", invoiceId), ("$description", description), ("$quantity", quantity), ("$unit_price", unitPrice), ("$tax_rate", taxRate),
@@ -271,7 +271,7 @@ VALUES($id, $description, $quantity, $unit_price, $tax_rate, $net, $tax, $gross)
             (net, tax, gross) = (net + lineNet, tax + lineGross - lineNet, gross + lineGross);
         }
 
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE invoices SET net_amount = $net, tax_amount = $tax, gross_amount = $gross,
   status = CASE WHEN status = $cancelled THEN status ELSE $status END, updated_at = $now
 WHERE id = $id
@@ -289,8 +289,8 @@ WHERE id = $id
         var culture = CultureInfo.GetCultureInfo("de-DE");
         string Value(string field, string fallback) => InvoiceTemplateStore.GetTemplateValue(settings, templateName, field, fallback);
         bool Show(string field, bool fallback) => InvoiceTemplateStore.GetTemplateBool(settings, templateName, field, fallback);
-        static string E(string text) => WebUtility.HtmlEncode(text).ReplaceLineEndings("<br>");
-        string Money(decimal value) => E(value.ToString("C", culture));
+        static string Encode(string text) => WebUtility.HtmlEncode(text).ReplaceLineEndings("<br>");
+        string Money(decimal value) => Encode(value.ToString("C", culture));
         var hotelName = GetSetting(settings, "hotel_name", "RoomPilot Pro");
         var hotelEmail = GetSetting(settings, "hotel_email");
         var hotelPhone = GetSetting(settings, "hotel_phone");
@@ -303,7 +303,7 @@ WHERE id = $id
         var html = new StringBuilder();
         html.Append(CultureInfo.InvariantCulture, $$"""
 <!DOCTYPE html>
-<html lang="de"><head><meta charset="utf-8"><title>{{E(title)}} {{E(invoice.InvoiceNumber)}}</title>
+<html lang="de"><head><meta charset="utf-8"><title>{{Encode(title)}} {{Encode(invoice.InvoiceNumber)}}</title>
 <style>@page { size: {{page.Label}}; margin: 12mm; } body { font-family: "Segoe UI", Arial, sans-serif; font-size: {{baseFontSize}}px; max-width: {{page.Width}}px; margin: 0 auto; }
 section { margin-bottom: 1.5em; } table { width: 100%; border-collapse: collapse; } th, td { padding: 4px; text-align: left; } .num { text-align: right; } .totals { width: auto; margin-left: auto; }</style>
 </head><body>
@@ -321,23 +321,23 @@ section { margin-bottom: 1.5em; } table { width: 100%; border-collapse: collapse
         {
             var address = Show("sender_show_address", true) ? ComposeHotelAddress(settings) : "";
             var contact = Show("sender_show_contact", true) ? string.Join(" · ", new[] { hotelEmail, hotelPhone }.Where(value => !string.IsNullOrWhiteSpace(value))) : "";
-            html.Append($"<section class=\"sender\">{string.Join("<br>", new[] { $"<strong>{E(hotelName)}</strong>", E(address), E(contact) }.Where(line => line.Length > 0))}</section>\n");
+            html.Append($"<section class=\"sender\">{string.Join("<br>", new[] { $"<strong>{Encode(hotelName)}</strong>", Encode(address), Encode(contact) }.Where(line => line.Length > 0))}</section>\n");
         }
 
         if (Show("show_recipient", true))
         {
-            html.Append($"<section class=\"recipient\">{E(invoice.GuestName)}");
-            if (Show("recipient_show_address", !receipt)) html.Append("<br>" + E(JoinAddressLines(invoice.GuestAddress)));
+            html.Append($"<section class=\"recipient\">{Encode(invoice.GuestName)}");
+            if (Show("recipient_show_address", !receipt)) html.Append("<br>" + Encode(JoinAddressLines(invoice.GuestAddress)));
             html.Append("</section>\n");
         }
 
         if (Show("show_meta", true))
         {
             html.Append("<section class=\"meta\">");
-            if (Show("meta_show_title", !receipt)) html.Append($"<h1>{E(title)}</h1>");
-            if (Show("meta_show_number", true)) html.Append($"<div>Nummer: {E(invoice.InvoiceNumber)}</div>");
-            if (Show("meta_show_date", true)) html.Append($"<div>Datum: {E(invoice.InvoiceDate.ToString("dd.MM.yyyy", culture))}</div>");
-            if (Show("meta_show_status", !receipt)) html.Append($"<div>Status: {E(DisplayNames.For(invoice.Status))}</div>");
+            if (Show("meta_show_title", !receipt)) html.Append($"<h1>{Encode(title)}</h1>");
+            if (Show("meta_show_number", true)) html.Append($"<div>Nummer: {Encode(invoice.InvoiceNumber)}</div>");
+            if (Show("meta_show_date", true)) html.Append($"<div>Datum: {Encode(invoice.InvoiceDate.ToString("dd.MM.yyyy", culture))}</div>");
+            if (Show("meta_show_status", !receipt)) html.Append($"<div>Status: {Encode(DisplayNames.For(invoice.Status))}</div>");
             html.Append("</section>\n");
         }
 
@@ -345,10 +345,10 @@ section { margin-bottom: 1.5em; } table { width: 100%; border-collapse: collapse
         {
             var columns = new (bool Visible, string Header, Func<InvoiceLineData, string> Text)[]
             {
-                (true, "Beschreibung", item => E(item.Description)),
-                (Show("items_show_quantity", true), "Menge", item => E(item.Quantity.ToString("0.##", culture))),
+                (true, "Beschreibung", item => Encode(item.Description)),
+                (Show("items_show_quantity", true), "Menge", item => Encode(item.Quantity.ToString("0.##", culture))),
                 (Show("items_show_unit_price", true), "Einzelpreis", item => Money(item.UnitPrice)),
-                (Show("items_show_tax", true), "MwSt.", item => E(item.TaxRate.ToString("0.##", culture) + "%")),
+                (Show("items_show_tax", true), "MwSt.", item => Encode(item.TaxRate.ToString("0.##", culture) + "%")),
                 (Show("items_show_gross", true), "Betrag", item => Money(item.Gross))
             }.Where(column => column.Visible).ToList();
             html.Append("<section class=\"items\">");
@@ -383,13 +383,13 @@ section { margin-bottom: 1.5em; } table { width: 100%; border-collapse: collapse
             if (!Show(showField, shownByDefault) || string.IsNullOrWhiteSpace(text)) continue;
             var fontSize = InvoiceTemplateStore.GetTemplateDouble(settings, templateName, field + "_font_size", baseFontSize);
             var weight = Show(field + "_bold", false) ? "bold" : "normal";
-            html.Append(CultureInfo.InvariantCulture, $"<section style=\"font-size: {fontSize}px; font-weight: {weight}\">{E(text)}</section>\n");
+            html.Append(CultureInfo.InvariantCulture, $"<section style=\"font-size: {fontSize}px; font-weight: {weight}\">{Encode(text)}</section>\n");
         }
 
         if (Show("show_footer", true))
         {
             var footer = ApplyInvoiceTokens(Value("footer_text", "{HotelName} · {HotelEmail} · {HotelPhone}"), hotelName, hotelEmail, hotelPhone, invoice);
-            html.Append($"<footer>{E(footer)}</footer>\n");
+            html.Append($"<footer>{Encode(footer)}</footer>\n");
         }
 
         html.Append("</body></html>\n");

@@ -70,10 +70,10 @@ CREATE TABLE IF NOT EXISTS mobile_devices(id INTEGER PRIMARY KEY AUTOINCREMENT, 
         {
             foreach (var (name, permissions) in SystemRoles)
             {
-                var roleId = await InsertAsync(connection, "INSERT INTO roles(name, is_system) VALUES($name, 1)", ("$name", name));
+                var roleId = await ExecuteAsync(connection, "INSERT INTO roles(name, is_system) VALUES($name, 1)", ("$name", name));
                 foreach (var permission in permissions)
                 {
-                    await InsertAsync(connection, "INSERT INTO role_permissions(role_id, permission_key) VALUES($role_id, $key)", ("$role_id", roleId), ("$key", permission));
+                    await ExecuteAsync(connection, "INSERT INTO role_permissions(role_id, permission_key) VALUES($role_id, $key)", ("$role_id", roleId), ("$key", permission));
                 }
             }
         }
@@ -90,7 +90,7 @@ CREATE TABLE IF NOT EXISTS mobile_devices(id INTEGER PRIMARY KEY AUTOINCREMENT, 
                 ("Suite", RoomType.Suite, 2, 1, 189m)
             })
             {
-                await InsertAsync(connection, """
+                await ExecuteAsync(connection, """
 INSERT INTO room_templates(name, room_type, capacity_adults, capacity_children, base_price, equipment)
 VALUES($name, $room_type, $adults, $children, $price, 'WLAN, TV, Dusche')
 """, ("$name", name), ("$room_type", type), ("$adults", adults), ("$children", children), ("$price", price));
@@ -116,7 +116,7 @@ VALUES($name, $room_type, $adults, $children, $price, 'WLAN, TV, Dusche')
     public async Task SaveSettingAsync(string key, string value)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, "INSERT INTO settings(key, value) VALUES($key, $value) ON CONFLICT(key) DO UPDATE SET value = excluded.value", ("$key", key), ("$value", value));
+        await ExecuteAsync(connection, "INSERT INTO settings(key, value) VALUES($key, $value) ON CONFLICT(key) DO UPDATE SET value = excluded.value", ("$key", key), ("$value", value));
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ VALUES($name, $room_type, $adults, $children, $price, 'WLAN, TV, Dusche')
     /// <summary>
     /// Runs one statement and returns the new row id, for inserts; other statements ignore it.
     /// </summary>
-    private static async Task<int> InsertAsync(SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)
+    private static async Task<int> ExecuteAsync(SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)
     {
         await using var command = connection.CreateCommand();
         command.CommandText = sql + ";SELECT last_insert_rowid();";

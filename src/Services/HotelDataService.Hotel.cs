@@ -23,14 +23,14 @@ public sealed partial class HotelDataService
         ];
         if (guest.Id == 0)
         {
-            guest.Id = await InsertAsync(connection, """
+            guest.Id = await ExecuteAsync(connection, """
 INSERT INTO guests(guest_type, first_name, last_name, company, email, phone, street, postal_code, city, country, birth_date, nationality, id_number, notes, created_at, updated_at)
 VALUES($guest_type, $first_name, $last_name, $company, $email, $phone, $street, $postal_code, $city, $country, $birth_date, $nationality, $id_number, $notes, $now, $now)
 """, values);
             return;
         }
 
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE guests SET guest_type = $guest_type, first_name = $first_name, last_name = $last_name, company = $company, email = $email,
   phone = $phone, street = $street, postal_code = $postal_code, city = $city, country = $country, birth_date = $birth_date,
   nationality = $nationality, id_number = $id_number, notes = $notes, updated_at = $now
@@ -65,7 +65,7 @@ WHERE id = $id
         ];
         if (booking.Id != 0)
         {
-            await InsertAsync(connection, """
+            await ExecuteAsync(connection, """
 UPDATE bookings SET guest_id = $guest_id, room_id = $room_id, checkin_date = $checkin, checkout_date = $checkout, adults = $adults,
   children = $children, nightly_price = $nightly_price, status = $status, notes = $notes, updated_at = $now
 WHERE id = $id
@@ -75,7 +75,7 @@ WHERE id = $id
 
         var prefix = GetSetting(await GetSettingsAsync(), "booking_prefix", "B") + DateTime.Today.Year.ToString(CultureInfo.InvariantCulture) + "-";
         booking.BookingNumber = await NextNumberAsync(connection, "bookings", "booking_number", prefix);
-        booking.Id = await InsertAsync(connection, """
+        booking.Id = await ExecuteAsync(connection, """
 INSERT INTO bookings(booking_number, guest_id, room_id, checkin_date, checkout_date, adults, children, nightly_price, status, notes, created_at, updated_at)
 VALUES($number, $guest_id, $room_id, $checkin, $checkout, $adults, $children, $nightly_price, $status, $notes, $now, $now)
 """, [.. values, ("$number", booking.BookingNumber)]);
@@ -103,7 +103,7 @@ VALUES($number, $guest_id, $room_id, $checkin, $checkout, $adults, $children, $n
         }
 
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 INSERT INTO booking_services(booking_id, service_id, name, quantity, unit_price, tax_rate, created_at)
 VALUES($booking_id, $service_id, $name, $quantity, $unit_price, $tax_rate, $created_at)
 """, ("$booking_id", bookingId), ("$service_id", service.Id), ("$name", service.Name), ("$quantity", quantity),
@@ -210,7 +210,7 @@ WHERE is_active = 1 AND status IN ($clean, $dirty) AND id NOT IN (SELECT room_id
     private async Task<int> SetBookingStatusAsync(int id, BookingStatus status)
     {
         await using var connection = await OpenConnectionAsync();
-        await InsertAsync(connection, "UPDATE bookings SET status = $status, updated_at = $now WHERE id = $id",
+        await ExecuteAsync(connection, "UPDATE bookings SET status = $status, updated_at = $now WHERE id = $id",
             ("$id", id), ("$status", status), ("$now", InstantText(DateTime.Now)));
         return await GetScalarIntAsync(connection, "SELECT COALESCE(MAX(room_id), 0) FROM bookings WHERE id = $id", ("$id", id));
     }

@@ -39,15 +39,15 @@ public sealed partial class HotelDataService
         if (category.Id <= 0)
         {
             category.SortOrder = await GetScalarIntAsync(connection, "SELECT COALESCE(MAX(sort_order), 0) + 10 FROM restaurant_menu_categories");
-            category.Id = await InsertAsync(connection, "INSERT INTO restaurant_menu_categories(name, sort_order, created_at, updated_at) VALUES($name, $sort_order, $now, $now)",
+            category.Id = await ExecuteAsync(connection, "INSERT INTO restaurant_menu_categories(name, sort_order, created_at, updated_at) VALUES($name, $sort_order, $now, $now)",
                 ("$name", name), ("$sort_order", category.SortOrder), ("$now", now));
         }
         else
         {
             // Menu items name their category as text, so they follow the rename.
-            await InsertAsync(connection, "UPDATE restaurant_menu_items SET category = $name, updated_at = $now WHERE category = (SELECT name FROM restaurant_menu_categories WHERE id = $id)",
+            await ExecuteAsync(connection, "UPDATE restaurant_menu_items SET category = $name, updated_at = $now WHERE category = (SELECT name FROM restaurant_menu_categories WHERE id = $id)",
                 ("$name", name), ("$now", now), ("$id", category.Id));
-            await InsertAsync(connection, "UPDATE restaurant_menu_categories SET name = $name, updated_at = $now WHERE id = $id", ("$name", name), ("$now", now), ("$id", category.Id));
+            await ExecuteAsync(connection, "UPDATE restaurant_menu_categories SET name = $name, updated_at = $now WHERE id = $id", ("$name", name), ("$now", now), ("$id", category.Id));
         }
 
         transaction.Commit();
@@ -59,12 +59,12 @@ public sealed partial class HotelDataService
         await using var connection = await OpenConnectionAsync();
         await using var transaction = connection.BeginTransaction();
         // Without another category the items keep their name rather than being left blank.
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE restaurant_menu_items
 SET category = COALESCE((SELECT name FROM restaurant_menu_categories WHERE id <> $id ORDER BY sort_order, name LIMIT 1), category), updated_at = $now
 WHERE category = (SELECT name FROM restaurant_menu_categories WHERE id = $id)
 """, ("$id", categoryId), ("$now", InstantText(DateTime.Now)));
-        await InsertAsync(connection, "DELETE FROM restaurant_menu_categories WHERE id = $id", ("$id", categoryId));
+        await ExecuteAsync(connection, "DELETE FROM restaurant_menu_categories WHERE id = $id", ("$id", categoryId));
         transaction.Commit();
     }
 
@@ -106,14 +106,14 @@ ORDER BY c.sort_order IS NULL, c.sort_order, i.name COLLATE NOCASE
             ("$price", item.Price), ("$tax_rate", item.TaxRate), ("$is_active", item.IsActive), ("$now", InstantText(DateTime.Now))];
         if (item.Id <= 0)
         {
-            item.Id = await InsertAsync(connection, """
+            item.Id = await ExecuteAsync(connection, """
 INSERT INTO restaurant_menu_items(name, category, description, price, tax_rate, is_active, created_at, updated_at)
 VALUES($name, $category, $description, $price, $tax_rate, $is_active, $now, $now)
 """, values);
         }
         else
         {
-            await InsertAsync(connection, """
+            await ExecuteAsync(connection, """
 UPDATE restaurant_menu_items SET name = $name, category = $category, description = $description, price = $price,
     tax_rate = $tax_rate, is_active = $is_active, updated_at = $now
 WHERE id = $id
@@ -174,7 +174,7 @@ WHERE id = $id
         await using var transaction = connection.BeginTransaction();
         // Order numbers run per day: O20260315-001.
         var number = await NextNumberAsync(connection, "restaurant_orders", "order_number", $"O{DateTime.Now:yyyyMMdd}-", "000");
-        var orderId = await InsertAsync(connection, """
+        var orderId = await ExecuteAsync(connection, """
 INSERT INTO restaurant_orders(order_number, order_type, settlement_type, table_number, room_id, booking_id, guest_name, status, notes, created_at, updated_at)
 VALUES($number, $type, $settlement, $table, $room_id, $booking_id, $guest, $status, $notes, $now, $now)
 """, ("$number", number), ("$type", order.OrderType), ("$settlement", order.SettlementType),
@@ -184,12 +184,12 @@ VALUES($number, $type, $settlement, $table, $room_id, $booking_id, $guest, $stat
         {
             (string, object?)[] values = [("$order_id", orderId), ("$menu_item_id", line.MenuItemId), ("$name", line.Name), ("$quantity", line.Quantity),
                 ("$unit_price", line.UnitPrice), ("$tax_rate", line.TaxRate), ("$notes", line.Notes), ("$booking_id", order.BookingId), ("$now", now)];
-            await InsertAsync(connection, "INSERT INTO restaurant_order_items(order_id, menu_item_id, name, quantity, unit_price, tax_rate, notes) VALUES($order_id, $menu_item_id, $name, $quantity, $unit_price, $tax_rate, $notes)", values);
+            await ExecuteAsync(connection, "INSERT INTO restaurant_order_items(order_id, menu_item_id, name, quantity, unit_price, tax_rate, notes) VALUES($order_id, $menu_item_id, $name, $quantity, $unit_price, $tax_rate, $notes)", values);
             if (order.SettlementType == RestaurantSettlementType.RoomCharge)
             {
                 // restaurant_order_id lets a cancellation take the charge off again and keeps reports
                 // from counting it as service revenue as well.
-                await InsertAsync(connection, "INSERT INTO booking_services(booking_id, restaurant_order_id, name, quantity, unit_price, tax_rate, created_at) VALUES($booking_id, $order_id, $name, $quantity, $unit_price, $tax_rate, $now)", values);
+                await ExecuteAsync(connection, "INSERT INTO booking_services(booking_id, restaurant_order_id, name, quantity, unit_price, tax_rate, created_at) VALUES($booking_id, $order_id, $name, $quantity, $unit_price, $tax_rate, $now)", values);
             }
         }
 
@@ -214,10 +214,10 @@ VALUES($number, $type, $settlement, $table, $room_id, $booking_id, $guest, $stat
         }
 
         await using var transaction = connection.BeginTransaction();
-        await InsertAsync(connection, "UPDATE restaurant_orders SET status = $status, updated_at = $now WHERE id = $id", ("$status", status), ("$now", InstantText(DateTime.Now)), ("$id", orderId));
+        await ExecuteAsync(connection, "UPDATE restaurant_orders SET status = $status, updated_at = $now WHERE id = $id", ("$status", status), ("$now", InstantText(DateTime.Now)), ("$id", orderId));
         if (status == RestaurantOrderStatus.Cancelled)
         {
-            await InsertAsync(connection, "DELETE FROM booking_services WHERE restaurant_order_id = $id", ("$id", orderId));
+            await ExecuteAsync(connection, "DELETE FROM booking_services WHERE restaurant_order_id = $id", ("$id", orderId));
         }
 
         transaction.Commit();

@@ -42,12 +42,12 @@ public sealed partial class HotelDataService
 
     private static async Task EnsureRestaurantMenuCategoriesAsync(SqliteConnection connection)
     {
-        await using (var count = connection.CreateCommand())
+        await using (var countCommand = connection.CreateCommand())
         {
-            count.CommandText = "SELECT COUNT(*) FROM restaurant_menu_categories";
+            countCommand.CommandText = "SELECT COUNT(*) FROM restaurant_menu_categories";
             // Seeding runs only on an empty table, so defaults that users deleted are not
             // re-created while any category remains.
-            if (Convert.ToInt32(await count.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0)
+            if (Convert.ToInt32(await countCommand.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0)
             {
                 return;
             }

@@ -58,7 +58,7 @@ public sealed partial class HotelDataService
         }
 
         var oldStatus = await GetScalarStringAsync(connection, "SELECT status FROM rooms WHERE id = $id", ("$id", room.Id));
-        await InsertAsync(connection, """
+        await ExecuteAsync(connection, """
 UPDATE rooms SET room_number = $room_number, room_name = $room_name, floor = $floor, room_type = $room_type,
     capacity_adults = $adults, capacity_children = $children, base_price = $price, equipment = $equipment,
     description = $description, image_path = $image_path, is_active = $is_active, updated_at = $now
@@ -182,8 +182,8 @@ ORDER BY CAST(r.room_number AS INTEGER), r.room_number
                 ?? throw new InvalidOperationException("Das Zimmer wurde nicht gefunden.");
             var now = InstantText(DateTime.Now);
             await using var transaction = await connection.BeginTransactionAsync();
-            await InsertAsync(connection, "UPDATE rooms SET status = $status, updated_at = $now WHERE id = $id", ("$status", status), ("$now", now), ("$id", roomId));
-            await InsertAsync(connection, """
+            await ExecuteAsync(connection, "UPDATE rooms SET status = $status, updated_at = $now WHERE id = $id", ("$status", status), ("$now", now), ("$id", roomId));
+            await ExecuteAsync(connection, """
 INSERT INTO housekeeping_log(room_id, old_status, new_status, note, source, created_at)
 VALUES($room_id, $old_status, $new_status, $note, $source, $now)
 """, ("$room_id", roomId), ("$old_status", oldStatus), ("$new_status", status), ("$note", note), ("$source", source), ("$now", now));
@@ -227,11 +227,11 @@ VALUES($room_id, $old_status, $new_status, $note, $source, $now)
         ];
         if (service.Id == 0)
         {
-            service.Id = await InsertAsync(connection, "INSERT INTO services(name, description, price, tax_rate, is_active) VALUES($name, $description, $price, $tax_rate, $is_active)", values);
+            service.Id = await ExecuteAsync(connection, "INSERT INTO services(name, description, price, tax_rate, is_active) VALUES($name, $description, $price, $tax_rate, $is_active)", values);
         }
         else
         {
-            await InsertAsync(connection, "UPDATE services SET name = $name, description = $description, price = $price, tax_rate = $tax_rate, is_active = $is_active WHERE id = $id", values);
+            await ExecuteAsync(connection, "UPDATE services SET name = $name, description = $description, price = $price, tax_rate = $tax_rate, is_active = $is_active WHERE id = $id", values);
         }
     }
 
@@ -255,7 +255,7 @@ VALUES($room_id, $old_status, $new_status, $note, $source, $now)
         return blocks;
     }
 
-    private static async Task<int> InsertRoomAsync(SqliteConnection connection, Room room) => await InsertAsync(connection, """
+    private static async Task<int> InsertRoomAsync(SqliteConnection connection, Room room) => await ExecuteAsync(connection, """
 INSERT INTO rooms(room_number, room_name, floor, room_type, capacity_adults, capacity_children, base_price, status, equipment,
     description, image_path, is_active, created_at, updated_at)
 VALUES($room_number, $room_name, $floor, $room_type, $adults, $children, $price, $status, $equipment,

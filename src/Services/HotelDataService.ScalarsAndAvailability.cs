@@ -99,8 +99,7 @@ public sealed partial class HotelDataService
             Add(blockCmd, "$room_id", roomId);
             Add(blockCmd, "$checkin", DateText(checkinDate));
             Add(blockCmd, "$checkout", DateText(checkoutDate));
-            int blocks = Convert.ToInt32(await blockCmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture);
-            if (blocks > 0)
+            if (Convert.ToInt32(await blockCmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0)
             {
                 return false;
             }
@@ -123,8 +122,7 @@ public sealed partial class HotelDataService
             Add(bookingCmd, "$checkout", DateText(checkoutDate));
             Add(bookingCmd, "$ignore_id", ignoreBookingId);
 
-            int conflicts = Convert.ToInt32(await bookingCmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture);
-            return conflicts == 0;
+            return Convert.ToInt32(await bookingCmd.ExecuteScalarAsync(), CultureInfo.InvariantCulture) == 0;
         }
     }
 }

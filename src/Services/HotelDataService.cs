@@ -62,7 +62,7 @@ ORDER BY id";
         var hotelAddress = ComposeHotelAddress(settings);
         var hotelEmail = GetSetting(settings, "hotel_email");
         var hotelPhone = GetSetting(settings, "hotel_phone");
-        var format = InvoiceTemplateStore.GetTemplateValue(settings, templateName, "format", "DIN A4 Hochformat");
+        var format = InvoiceTemplateStore.GetTemplateValue(settings, templateName, "format", InvoiceTemplateStore.FormatA4);
         var page = InvoiceTemplateStore.GetPage(format);
         // Receipt formats change several defaults below: the title reads "QUITTUNG", and the meta
         // title, status, recipient address, items title and items header start hidden unless the

@@ -92,7 +92,7 @@ public static class InvoiceTemplateStore
     {
         // Sizes are in WPF units at 96 per inch, e.g. A4 is 794 x 1123. Unknown formats, and the
         // legacy A4 name, fall through to A4 portrait.
-        var page = format switch
+        return format switch
         {
             FormatA4Landscape => (1123, 794, "A4 landscape"),
             FormatA5 or LegacyFormatA5 => (559, 794, "A5"),
@@ -101,7 +101,6 @@ public static class InvoiceTemplateStore
             FormatA6Landscape => (559, 397, "A6 landscape"),
             _ => (794, 1123, "A4")
         };
-        return (page.Item1, page.Item2, page.Item3);
     }
 
     /// <summary>
