@@ -498,12 +498,12 @@ public sealed partial class MobileAppServer : IAsyncDisposable
             const arrivals = bookings.filter(item => sameDate(item.checkinDate, today) && item.status === "Reserved").length;
             const departures = bookings.filter(item => sameDate(item.checkoutDate, today) && item.status === "CheckedIn").length;
             const inHouse = bookings.filter(item => item.status === "CheckedIn").length;
-            const balance = bookings.filter(item => Number(item.balance || 0) > 0).length;
+            const openBalance = bookings.filter(item => Number(item.balance || 0) > 0).length;
             document.getElementById("metrics").innerHTML = `
                 <div class="metric"><strong>${arrivals}</strong><span>Anreisen heute</span></div>
                 <div class="metric"><strong>${departures}</strong><span>Abreisen heute</span></div>
                 <div class="metric"><strong>${inHouse}</strong><span>Im Haus</span></div>
-                <div class="metric"><strong>${balance}</strong><span>Offene Salden</span></div>
+                <div class="metric"><strong>${openBalance}</strong><span>Offene Salden</span></div>
             `;
         }
 

@@ -787,7 +787,7 @@ public sealed partial class MobileAppServer : IAsyncDisposable
     </div>
 
         <script>
-            const API_BASE = "/api/roompilot/v1";
+            const API_BASE = "{{BasePath}}";
         const DEVICE_TOKEN_KEY = "roompilot.mobile.deviceToken";
         const SESSION_TOKEN_KEY = "roompilot.mobile.sessionToken";
         const SESSION_EXPIRES_KEY = "roompilot.mobile.sessionExpiresAt";

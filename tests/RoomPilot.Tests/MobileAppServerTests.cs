@@ -129,7 +129,7 @@ public sealed class MobileAppServerTests : IAsyncLifetime
         var (_, order) = await SendAsync("POST", "/restaurant/orders", new
         {
             orderType = "Restaurant", settlementType = "DirectPayment", tableNumber = "12", roomId = (int?)null, bookingId = (int?)null, guestName = "", notes = "",
-            items = new[] { new { menuItemId = (int?)menuItemId, name = (string?)null, quantity = 2m, unitPrice = (decimal?)null, taxRate = 19m, notes = "ohne Zwiebeln" } }
+            items = new[] { new { menuItemId, name = (string?)null, quantity = 2m, unitPrice = (decimal?)null, taxRate = 19m, notes = "ohne Zwiebeln" } }
         }, waiter);
         Assert.False(string.IsNullOrEmpty(order.GetProperty("orderNumber").GetString()));
 
