@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using RoomPilot.Models;
 using RoomPilot.Services;
 using RoomPilot.ViewModels;
 
@@ -41,7 +42,7 @@ public partial class MainWindow : Window
         await SignOutAsync();
     }
 
-    private async System.Threading.Tasks.Task SignOutAsync()
+    private async Task SignOutAsync()
     {
         if (_attachedViewModel is null)
         {
@@ -50,7 +51,7 @@ public partial class MainWindow : Window
 
         HotelDataService dataService = _attachedViewModel.DataService;
         // A null user means sign-in was not completed, so the window closes instead of reloading.
-        Models.UserAccount? signedInUser = await App.ResolveStartupUserAsync(dataService, this);
+        UserAccount? signedInUser = await App.ResolveStartupUserAsync(dataService, this);
         if (signedInUser is null)
         {
             Close();

@@ -160,7 +160,7 @@ public partial class InvoicePreviewWindow : Window
 
         // UseShellExecute is required so the default program for .html opens the file; without it,
         // .NET tries to run the HTML file as an executable and fails.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(FilePath) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(FilePath) { UseShellExecute = true });
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
