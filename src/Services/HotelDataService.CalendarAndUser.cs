@@ -1,7 +1,3 @@
-using Microsoft.Data.Sqlite;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using RoomPilot.Models;
 
 namespace RoomPilot.Services;

@@ -1,4 +1,3 @@
-using RoomPilot.Models;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 

@@ -1,10 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
-using System.Linq;
-using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using RoomPilot.Models;
 
 namespace RoomPilot.Services;

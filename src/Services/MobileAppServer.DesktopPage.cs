@@ -1,10 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using RoomPilot.ViewModels;
-
 namespace RoomPilot.Services;
 
 public sealed partial class MobileAppServer : IAsyncDisposable

@@ -1,9 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using RoomPilot.Data;
 using RoomPilot.Models;
 

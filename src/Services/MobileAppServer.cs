@@ -1,12 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Data.Common;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-using RoomPilot.Data;
-using RoomPilot.ViewModels;
-
 namespace RoomPilot.Services;
 
 public sealed partial class MobileAppServer : IAsyncDisposable

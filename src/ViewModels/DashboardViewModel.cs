@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using System.Windows;
 using RoomPilot.Models;
 using RoomPilot.Services;
 

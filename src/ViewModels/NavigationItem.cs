@@ -1,4 +1,3 @@
-using RoomPilot.Models;
 using System.Windows;
 
 namespace RoomPilot.ViewModels;

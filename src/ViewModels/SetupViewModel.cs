@@ -1,6 +1,5 @@
 using RoomPilot.Models;
 using RoomPilot.Services;
-using System.Threading.Tasks;
 using System.Windows.Input;
 
 namespace RoomPilot.ViewModels;

@@ -1,4 +1,3 @@
-using System;
 using RoomPilot.Models;
 
 namespace RoomPilot.Views;

@@ -4,8 +4,6 @@ using System.IO;
 using RoomPilot.Models;
 using RoomPilot.Services;
 using System.Diagnostics;
-using System;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 
 namespace RoomPilot.Views;
